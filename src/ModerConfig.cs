@@ -8,7 +8,6 @@
  * 8890, 8000 and 7000, so each shows as one run inside the shared "Moder" section.
  */
 using System;
-using AnimationSpeed;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;

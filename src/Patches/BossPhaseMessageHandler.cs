@@ -22,7 +22,7 @@ namespace bossadd.Patches
         private static readonly System.Collections.Generic.HashSet<int> s_messageSent = new();
 
         // 보스 프리팹명, 메시지, 임계값
-        private static readonly (string prefab, System.Func<string> message, System.Func<float> threshold)[] s_bosses = new[]
+        private static readonly (string prefab, System.Func<string> message, System.Func<float> threshold)[] s_bosses = new (string prefab, System.Func<string> message, System.Func<float> threshold)[]
         {
             ("Eikthyr", () => EikthyrSummonConfig.PhaseMessage.Value,      () => EikthyrSummonConfig.PhaseMessageHP.Value),
             ("Bonemass", () => BonemassConfig.PhaseMessage.Value,     () => BonemassConfig.PhaseMessageHP.Value),

@@ -209,7 +209,7 @@ namespace bossadd.Patches
                 }
 
                 // ── 타이머 트리거 ─────────────────────────────────────────────
-                if (mode != SummonTriggerMode.HpStep)
+                if (mode != SummonTriggerMode.Health)
                 {
                     float now      = Time.time;
                     float interval = EikthyrSummonConfig.TimerInterval.Value;

@@ -604,7 +604,7 @@ namespace bossadd.Patches
         /// </summary>
         public static void CheckExpiry(Character boss)
         {
-            if (YagluthHeadState.GetPhase(boss) != YagluthHeadState.Phase.Combat)
+            if (YagluthHeadState.GetPhase(boss) != YagluthHeadPatternPhase.Active)
                 return;
             if (ZNet.instance == null)
                 return;
@@ -650,7 +650,7 @@ namespace bossadd.Patches
                 return;
             string display = "";
             if (boss != null && ZNet.instance != null &&
-                YagluthHeadState.GetPhase(boss) == YagluthHeadState.Phase.Combat)
+                YagluthHeadState.GetPhase(boss) == YagluthHeadPatternPhase.Active)
             {
                 ZNetView zn = boss.GetComponent<ZNetView>();
                 ZDO bossZdo = zn?.GetZDO();
