@@ -241,7 +241,6 @@ public class Humanoid : Character
     [NonSerialized] protected Inventory m_inventory = new Inventory();
     [NonSerialized] internal Attack m_currentAttack;
     [NonSerialized] private ItemDrop.ItemData m_rightItem;
-    [NonSerialized] internal bool m_blocking;
     [NonSerialized] private bool m_defaultItemsGiven;
 
     protected virtual void Start()
@@ -286,7 +285,8 @@ public class Humanoid : Character
     }
 
     public override bool InAttack() => m_currentAttack != null;
-    public override bool IsBlocking() => m_blocking && !InAttack();
+    /// <summary>The player's controls keep "IsBlocking" in its ZDO while the block button is held.</summary>
+    public override bool IsBlocking() => m_nview.GetZDO().GetBool("IsBlocking", false) && !InAttack();
 
     /// <summary>Starts the current weapon's attack (the secondary one when asked).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
