@@ -194,6 +194,9 @@ namespace bossadd
                 {
                     _playerWasDead = true;
                     SummonBlocked = true;
+                    // A release still pending from a respawn less than three seconds ago is
+                    // dropped, so the flag stays set while the player is dead.
+                    _unblockTime = 0;
                     Log.LogInfo("[EikthyrSummon] 플레이어 사망 → 소환 차단 시작");
                 }
             }
