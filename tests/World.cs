@@ -1,8 +1,14 @@
+global using BossAddExample;
+global using UnityEngine;
+global using Xunit;
 // The plug-in is loaded once per process, as the example loads it (Harmony patches are process-wide);
 // test classes share that world and do not run in parallel.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using BepInEx.Configuration;
 using BossAddExample;
 using UnityEngine;
 using Xunit;
@@ -35,17 +41,51 @@ namespace BossAdd.Tests
 
     /// <summary>Base of the tests: the shared world, commands, and the lines they printed.</summary>
     [Collection("world")]
-    public abstract class WorldTest
+    public abstract class WorldTest : IDisposable
     {
         protected WorldTest(GameWorldFixture fixture) { _ = fixture.World; Clear(); }
 
         private int _mark;
+        private readonly List<(ConfigEntryBase entry, string value)> _changed = new List<(ConfigEntryBase, string)>();
+
+        /// <summary>Changes a setting for this test only.</summary>
+        protected void Set(string section, string key, object value)
+        {
+            ConfigEntryBase entry = Host.Plugin.Config[section, key];
+            _changed.Add((entry, entry.GetSerializedValue()));
+            entry.SetSerializedValue(Convert.ToString(value, CultureInfo.InvariantCulture));
+        }
+
+        public void Dispose()
+        {
+            for (int i = _changed.Count - 1; i >= 0; i--) _changed[i].entry.SetSerializedValue(_changed[i].value);
+            Clear();
+        }
+
+        protected static Character Spawn(string prefab, float x, float z)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, 0f, z), Quaternion.identity);
+            return go.GetComponent<Character>();
+        }
+
+        /// <summary>The local player hits the character with slash damage.</summary>
+        protected static void Hit(Character target, float damage)
+        {
+            var hit = new HitData { m_point = target.GetCenterPoint() };
+            hit.m_damage.m_slash = damage;
+            hit.SetAttacker(Player.m_localPlayer);
+            target.Damage(hit);
+        }
+
+        protected static List<Character> Living(string prefab) =>
+            Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == prefab).ToList();
 
         /// <summary>Removes every creature but the player and gives the player back full health.</summary>
         protected void Clear()
         {
             foreach (Character c in Character.GetAllCharacters().ToList())
                 if (c != null && !c.IsPlayer()) ZNetScene.instance.Destroy(c.gameObject);
+            Host.Wait(0.05f);
             if (Player.m_localPlayer == null || Player.m_localPlayer.IsDead()) Game.instance.RequestRespawn(Vector3.zero);
             Player.m_localPlayer.SetHealth(Player.m_localPlayer.GetMaxHealth());
             Player.m_localPlayer.transform.position = Vector3.zero;

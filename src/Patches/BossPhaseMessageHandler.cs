@@ -26,7 +26,7 @@ namespace bossadd.Patches
         {
             ("Eikthyr", () => EikthyrSummonConfig.PhaseMessage.Value,      () => EikthyrSummonConfig.PhaseMessageHP.Value),
             ("Bonemass", () => BonemassConfig.PhaseMessage.Value,     () => BonemassConfig.PhaseMessageHP.Value),
-            ("TheElder", () => TheElderConfig.PhaseMessage.Value,        () => TheElderConfig.PhaseMessageHP.Value),
+            ("gd_king", () => TheElderConfig.PhaseMessage.Value,        () => TheElderConfig.PhaseMessageHP.Value),
             ("Dragon", () => ModerConfig.AirBreathPhaseMessage.Value, () => ModerConfig.AirBreathPhaseMessageHP.Value), // 모더: 공중 브레스 페이즈 메시지 (HP 임계값 도달 시 로컬 1회)
         };
 

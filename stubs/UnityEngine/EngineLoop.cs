@@ -135,10 +135,15 @@ namespace UnityEngine
         internal static void WakeHierarchy(GameObject go)
         {
             if (!go.activeInHierarchy) return;
-            bool first = go.m_components.OfType<MonoBehaviour>().Any(b => !b.m_awoken);
             foreach (var c in go.m_components.ToList()) Wake(c);
-            if (first) Spawned?.Invoke(go);
             foreach (var child in go.transform.m_children.ToList()) WakeHierarchy(child.gameObject);
+        }
+
+        private static void ReportSpawn(GameObject go)
+        {
+            if (go.m_spawnReported) return;
+            go.m_spawnReported = true;
+            Spawned?.Invoke(go);
         }
 
         internal static void Wake(Component c)
@@ -149,6 +154,7 @@ namespace UnityEngine
                 b.m_awoken = true;
                 s_behaviours.Add(b);
                 SendMessage(b, "Awake");
+                ReportSpawn(b.gameObject);
             }
             if (b.enabled) SendMessage(b, "OnEnable");
         }

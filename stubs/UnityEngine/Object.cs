@@ -87,7 +87,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_active = true;
-        internal bool m_registered;
+        internal bool m_registered, m_spawnReported;
         public string tag = "Untagged";
         public int layer;
 

@@ -250,7 +250,8 @@ public class Attack
     internal void Update(float dt)
     {
         if (m_attackDone) return;
-        m_time += dt;
+        // The attack follows its animation, so a faster animation reaches the hit sooner.
+        m_time += dt * (m_zanim != null ? m_zanim.GetSpeed() : 1f);
         if (!m_triggered && m_time >= m_attackHitTime)
         {
             m_triggered = true;

@@ -145,6 +145,7 @@ public class ZNetView : MonoBehaviour
     public static ZDO m_initZDO;
     public bool m_persistent;
     [NonSerialized] private ZDO m_zdo;
+    [NonSerialized] internal bool m_destroyRequested;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -166,6 +167,12 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.GetUID());
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
+
+    /// <summary>A view destroyed through ZNetScene takes its ZDO along; one destroyed directly stays listed in the scene.</summary>
+    private void OnDestroy()
+    {
+        if (m_destroyRequested && m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
+    }
 
     private void LateUpdate()
     {
@@ -241,17 +248,19 @@ public class ZNetScene : MonoBehaviour
         }
     }
 
+    /// <summary>Destroys the object at the end of the frame; its ZDO goes with it, so code running this frame still reads it.</summary>
     public void Destroy(GameObject go)
     {
         if (go == null) return;
         var view = go.GetComponent<ZNetView>();
-        var zdo = view != null ? view.GetZDO() : null;
-        if (zdo != null)
-        {
-            m_instances.Remove(zdo);
-            ZDOMan.instance.DestroyZDO(zdo);
-        }
+        if (view != null) view.m_destroyRequested = true;
         UnityEngine.Object.Destroy(go);
+    }
+
+    internal void RemoveInstance(ZDO zdo)
+    {
+        m_instances.Remove(zdo);
+        ZDOMan.instance?.DestroyZDO(zdo);
     }
 }
 
