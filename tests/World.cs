@@ -65,6 +65,7 @@ namespace BossAdd.Tests
         protected static Character Spawn(string prefab, float x, float z)
         {
             GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, 0f, z), Quaternion.identity);
+            Host.Wait(0.02f); // one frame: Start hands out the default items
             return go.GetComponent<Character>();
         }
 
@@ -87,8 +88,12 @@ namespace BossAdd.Tests
                 if (c != null && !c.IsPlayer()) ZNetScene.instance.Destroy(c.gameObject);
             Host.Wait(0.05f);
             if (Player.m_localPlayer == null || Player.m_localPlayer.IsDead()) Game.instance.RequestRespawn(Vector3.zero);
-            Player.m_localPlayer.SetHealth(Player.m_localPlayer.GetMaxHealth());
-            Player.m_localPlayer.transform.position = Vector3.zero;
+            Player player = Player.m_localPlayer;
+            player.SetHealth(player.GetMaxHealth());
+            player.transform.position = Vector3.zero;
+            player.GetComponent<Rigidbody>().velocity = Vector3.zero;
+            player.GetSEMan().RemoveAllStatusEffects(true);
+            player.GetComponent<ZNetView>().GetZDO().Set("IsBlocking", false);
             Host.Wait(0.1f);
             _mark = Host.Output.Count;
         }

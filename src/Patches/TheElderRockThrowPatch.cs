@@ -110,13 +110,14 @@ namespace bossadd.Patches
             Plugin.Log.LogInfo($"[Elder:돌던지기] 뿌리 발사 감지 → 버스트 시작 (체력 {pct:F0}%)");
 
             int id = s_nextId++;
-            Coroutine co = Plugin.Instance.StartCoroutine(BurstSequence(elder));
-            s_active[id] = co;
+            Coroutine co = Plugin.Instance.StartCoroutine(BurstSequence(elder, id));
+            // A burst with no target ends inside StartCoroutine; only a running one is kept.
+            if (s_burstInProgress) s_active[id] = co;
         }
 
         // ── 버스트 순차 실행 ──────────────────────────────────────────
         // 여러 발 던지기. 엘더가 dead/null이면 남은 발 조기 종료.
-        private static IEnumerator BurstSequence(Character elder)
+        private static IEnumerator BurstSequence(Character elder, int burstId)
         {
             // A configured count of 0 or less still gives one throw.
             int   count    = Mathf.Max(1, TheElderConfig.RockThrowBurstCount.Value);
@@ -144,8 +145,9 @@ namespace bossadd.Patches
             }
 
             // Reached only when the loop ends on its own; if the coroutine is stopped, CancelAll
-            // resets this flag instead.
+            // resets this flag and the table instead.
             s_burstInProgress = false;
+            s_active.Remove(burstId);
         }
 
         // ── 단발 발사 시퀀스 ─────────────────────────────────────────

@@ -77,7 +77,7 @@ public class Character : MonoBehaviour
         var vel = m_body != null ? m_body.velocity : Vector3.zero;
         if (m_moveDir.sqrMagnitude > 0.001f && m_staggerTimer <= 0f)
         {
-            float speed = m_flying ? m_flySlowSpeed : (m_running ? m_runSpeed : m_walkSpeed);
+            float speed = (m_flying ? m_flySlowSpeed : (m_running ? m_runSpeed : m_walkSpeed)) * Mathf.Max(0f, 1f + m_seman.GetSpeedModifier());
             pos += m_moveDir.normalized * speed * dt;
             transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(new Vector3(m_moveDir.x, 0f, m_moveDir.z)), m_turnSpeed * dt);
         }
@@ -87,8 +87,9 @@ public class Character : MonoBehaviour
             if (pos.y > ground + 0.01f || vel.y > 0f) vel += Vector3.down * 20f * dt;
             if (pos.y <= ground)
             {
+                // On the ground a push slides out under friction.
                 pos.y = ground;
-                vel = Vector3.zero;
+                vel = new Vector3(vel.x, 0f, vel.z) * Mathf.Max(0f, 1f - 8f * dt);
             }
         }
         else
@@ -201,11 +202,25 @@ public class Character : MonoBehaviour
             m_body.velocity += push.normalized * hit.m_pushForce * 0.5f;
         }
         if (hit.m_staggerMultiplier > 0f && hit.GetTotalStaggerDamage() * hit.m_staggerMultiplier >= GetMaxHealth() * 0.4f) Stagger(hit.m_dir);
+        // Fire and poison do their damage over time, as burning and poison effects.
+        float fire = hit.m_damage.m_fire, poison = hit.m_damage.m_poison;
+        hit.m_damage.m_fire = 0f;
+        hit.m_damage.m_poison = 0f;
         ApplyDamage(hit, true, true, mod);
+        AddDamageOverTime("Burning", fire);
+        AddDamageOverTime("Poison", poison);
+    }
+
+    private void AddDamageOverTime(string effect, float damage)
+    {
+        if (damage <= 0f || IsDead()) return;
+        int hash = effect.GetStableHashCode();
+        bool had = m_seman.HaveStatusEffect(hash);
+        if (m_seman.AddStatusEffect(hash) is SE_Burning dot && !dot.AddFireDamage(damage) && !had) m_seman.RemoveStatusEffect(hash, true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
+    protected internal virtual void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (IsDead()) return;
         float total = hit.GetTotalDamage();

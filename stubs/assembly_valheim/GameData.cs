@@ -43,10 +43,8 @@ public static class GameData
         var lightning = Stats("Lightning", "$se_lightning_name", 4f, -0.1f, new Color(0.6f, 0.8f, 1f));
         var encumbered = Stats("Encumbered", "$se_encumbered_name", 0f, -0.5f, new Color(0.8f, 0.7f, 0.3f));
         encumbered.m_startMessage = "$se_encumbered_name";
-        var burning = Stats("Burning", "$se_burning_name", 5f, 0f, new Color(1f, 0.4f, 0f));
-        burning.m_healthOverTime = -10f;
-        var poison = Stats("Poison", "$se_poison_name", 10f, 0f, new Color(0.3f, 0.8f, 0.2f));
-        poison.m_healthOverTime = -20f;
+        Effect<SE_Burning>("Burning", "$se_burning_name", 5f, new Color(1f, 0.4f, 0f));
+        Effect<SE_Burning>("Poison", "$se_poison_name", 10f, new Color(0.3f, 0.8f, 0.2f)).m_poison = true;
         Stats("Frost", "$se_frost_name", 5f, -0.3f, new Color(0.6f, 0.9f, 1f));
 
         // Effects: particles that go away by themselves.
@@ -67,8 +65,7 @@ public static class GameData
         Effect("vfx_blob_attack", new Color(0.3f, 0.6f, 0.2f), 0.5f, 0.5f, 2f);
 
         // Projectiles.
-        var rock = Projectile("troll_throw_projectile", 10f, Dmg(blunt: 40f), 0f);
-        rock.GetComponent<Projectile>().m_hitEffects = Effects(Prefab("fx_rock_hit"));
+        Projectile("troll_throw_projectile", 20f, Dmg(blunt: 40f), 0f);
         Projectile("gdking_root_projectile", 0f, Dmg(pierce: 30f), 0f);
         var bonemassThrow = Projectile("bonemass_throw_projectile", 10f, Dmg(blunt: 30f, poison: 40f), 3f);
         bonemassThrow.GetComponent<Projectile>().m_hitEffects = Effects(Prefab("vfx_blob_attack"));
@@ -91,7 +88,7 @@ public static class GameData
         var eikAntler = Weapon("Eikthyr_antler", Melee("attack1", 3f), Dmg(pierce: 25f, lightning: 10f), 2f);
         var eikStomp = Weapon("Eikthyr_stomp", Area("stomp", 6f), Dmg(blunt: 20f, lightning: 20f), 5f);
         var elderStomp = Weapon("gd_king_stomp", Area("stomp", 8f), Dmg(blunt: 40f), 5f);
-        var elderShoot = Weapon("gd_king_shoot", Ranged("shoot", Prefab("gdking_root_projectile"), 20f, 1, 3, 0.3f), Dmg(pierce: 30f), 6f);
+        var elderShoot = Weapon("gd_king_shoot", Ranged("shoot", Prefab("gdking_root_projectile"), 20f, 1, 1, 0f), Dmg(pierce: 20f), 6f);
         var bmPunch = Weapon("bonemass_attack_punch", Melee("attack_punch", 3.5f), Dmg(blunt: 60f), 2f);
         var bmThrow = Weapon("bonemass_attack_throw", Ranged("attack_throw", bonemassThrow, 20f, 1, 1, 0f), Dmg(blunt: 30f, poison: 40f), 6f);
         bmThrow.GetComponent<ItemDrop>().m_itemData.m_shared.m_aiAttackRange = 30f;
@@ -117,7 +114,7 @@ public static class GameData
         s_db.Items.Add(trophy);
 
         // Creatures.
-        var player = Creature<Player>("Player", "$player", 100f, 0.4f, 1.8f, Character.Faction.Players, false, playerSword);
+        var player = Creature<Player>("Player", "$player", 300f, 0.4f, 1.8f, Character.Faction.Players, false, playerSword);
         UnityEngine.Object.DestroyImmediate(player.GetComponent<MonsterAI>());
         s_db.PlayerPrefab = player;
         Creature<Humanoid>("Eikthyr", "$enemy_eikthyr", 500f, 1.5f, 3f, Character.Faction.Boss, true, eikAntler, eikStomp);
@@ -168,11 +165,17 @@ public static class GameData
 
     private static SE_Stats Stats(string name, string displayName, float ttl, float speed, Color iconColor)
     {
-        var se = ScriptableObject.CreateInstance<SE_Stats>();
+        var se = Effect<SE_Stats>(name, displayName, ttl, iconColor);
+        se.m_speedModifier = speed;
+        return se;
+    }
+
+    private static T Effect<T>(string name, string displayName, float ttl, Color iconColor) where T : StatusEffect
+    {
+        var se = ScriptableObject.CreateInstance<T>();
         se.name = name;
         se.m_name = displayName;
         se.m_ttl = ttl;
-        se.m_speedModifier = speed;
         var tex = new Texture2D(32, 32, TextureFormat.RGBA32, false);
         var pixels = new Color[32 * 32];
         for (int i = 0; i < pixels.Length; i++) pixels[i] = (i / 32 + i % 32) % 4 == 0 ? new Color(0f, 0f, 0f, 0f) : iconColor;

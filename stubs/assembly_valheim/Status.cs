@@ -70,22 +70,43 @@ public class StatusEffect : ScriptableObject
 
 public class SE_Stats : StatusEffect
 {
+    /// <summary>Added to the movement speed factor: -0.2 walks at 80%.</summary>
     public float m_speedModifier;
-    public float m_healthOverTime;
-    public float m_healthOverTimeInterval = 1f;
-    [NonSerialized] private float m_tickTimer;
+}
+
+/// <summary>Fire (or poison) damage dealt over the effect's time, one tick every m_damageInterval.</summary>
+public class SE_Burning : StatusEffect
+{
+    public float m_damageInterval = 1f;
+    public bool m_poison;
+    [NonSerialized] private float m_damageLeft, m_damagePerTick, m_timer;
+
+    /// <summary>Adds damage to burn; a hit too small to make a tick of 0.2 does not start burning.</summary>
+    public bool AddFireDamage(float damage)
+    {
+        int ticks = Mathf.Max(1, (int)(m_ttl / m_damageInterval));
+        float perTick = damage / ticks;
+        if (perTick < 0.2f && m_damageLeft <= 0f) return false;
+        m_damageLeft += damage;
+        m_damagePerTick = Mathf.Max(m_damagePerTick, perTick);
+        ResetTime();
+        return true;
+    }
 
     public override void UpdateStatusEffect(float dt)
     {
         base.UpdateStatusEffect(dt);
-        if (m_healthOverTime == 0f || m_ttl <= 0f) return;
-        m_tickTimer += dt;
-        if (m_tickTimer < m_healthOverTimeInterval) return;
-        m_tickTimer = 0f;
-        float perTick = m_healthOverTime / Mathf.Max(1f, m_ttl / m_healthOverTimeInterval);
-        if (perTick < 0f) m_character.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = -perTick }, m_hitType = HitData.HitType.StatusEffect, m_blockable = false, m_dodgeable = false });
-        else m_character.Heal(perTick);
+        m_timer += dt;
+        if (m_timer < m_damageInterval || m_damageLeft <= 0f) return;
+        m_timer = 0f;
+        float tick = Mathf.Min(m_damagePerTick, m_damageLeft);
+        m_damageLeft -= tick;
+        var hit = new HitData { m_hitType = m_poison ? HitData.HitType.Poisoned : HitData.HitType.Burning, m_point = m_character.GetCenterPoint() };
+        if (m_poison) hit.m_damage.m_poison = tick; else hit.m_damage.m_fire = tick;
+        m_character.ApplyDamage(hit, true, false);
     }
+
+    public override bool IsDone() => base.IsDone() || (m_damageLeft <= 0f && m_time > m_damageInterval);
 }
 
 public class SEMan
