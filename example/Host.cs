@@ -78,7 +78,7 @@ namespace BossAddExample
         {
             foreach (Character c in Character.GetAllCharacters().ToList())
             {
-                float speed = c.GetComponent<ZSyncAnimation>()?.GetSpeed() ?? 1f;
+                float speed = c.GetComponentInChildren<Animator>(true)?.speed ?? 1f;
                 if (s_lastSpeed.TryGetValue(c, out float last) && Mathf.Approximately(last, speed)) continue;
                 if (s_lastSpeed.ContainsKey(c) || !Mathf.Approximately(speed, 1f)) Print($"{c.name} animation speed {speed:0.##}");
                 s_lastSpeed[c] = speed;
@@ -247,7 +247,7 @@ namespace BossAddExample
             {
                 if (c == null) continue;
                 var effects = c.GetSEMan()?.GetStatusEffects().Select(s => s.name) ?? Enumerable.Empty<string>();
-                float speed = c.GetComponent<ZSyncAnimation>()?.GetSpeed() ?? 1f;
+                float speed = c.GetComponentInChildren<Animator>(true)?.speed ?? 1f;
                 Print($"  {c.name} at {c.transform.position:F1} health {c.GetHealth():0.#}/{c.GetMaxHealth():0.#}" +
                       (c.IsDead() ? " dead" : "") + (c.IsFlying() ? " flying" : "") + (c.InAttack() ? " attacking" : "") +
                       $" anim x{speed:0.##}" + (effects.Any() ? " [" + string.Join(", ", effects) + "]" : ""));

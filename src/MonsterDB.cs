@@ -20,6 +20,7 @@ namespace bossadd
     // MonsterDB
     // ZNetScene.Awake의 Postfix에서 미니보스맛 꿀꺽뼈다귀를 커스텀 프리팹으로 등록
     // ─────────────────────────────────────────────────────────────────
+    [HarmonyPatch(typeof(ZNetScene), "Awake")]
     internal static class MonsterDB
     {
         // 리플렉션으로 m_namedPrefabs 접근 (private 필드)
@@ -290,10 +291,8 @@ namespace bossadd
             {
                 shared.m_aiAttackRangeMin *= rangeMult;
             }
-            // The attack range is a private field, so it is scaled through reflection; a null
-            // secondary attack is ignored.
-            ScaleAttackRange(shared.m_attack, rangeMult);
-            ScaleAttackRange(shared.m_secondaryAttack, rangeMult);
+            // The hit range itself is shrunk by MiniBonemassAttackRangePatch during each melee
+            // attack; scaling it here as well would apply the multiplier twice.
 
             // An intervalMult above 1 slows attacks; 2 s × 1.5 gives 3 s.
             shared.m_aiAttackInterval *= intervalMult;

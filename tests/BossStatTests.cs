@@ -46,10 +46,10 @@ namespace BossAdd.Tests
             Assert.Equal(8f, ObjectDB.instance.GetItemPrefab("GoblinKing_Nova").GetComponent<ItemDrop>().m_itemData.m_shared.m_aiAttackInterval);
 
             Run("attack GoblinKing nova", "wait 0.1");
-            Assert.Equal(2f, boss.GetComponent<ZSyncAnimation>().GetSpeed());
+            Assert.Equal(2f, boss.GetComponentInChildren<Animator>().speed);
             Run("wait 1.5");
             Assert.False(boss.InAttack());
-            Assert.Equal(1f, boss.GetComponent<ZSyncAnimation>().GetSpeed());
+            Assert.Equal(1f, boss.GetComponentInChildren<Animator>().speed);
         }
     }
 }

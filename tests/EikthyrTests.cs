@@ -97,6 +97,7 @@ namespace BossAdd.Tests
             Assert.Equal(5, Living("Troll").Count);
 
             Run("die", "wait 6");
+            Assert.Empty(Living("Troll"));
             Assert.False(Printed("[EikthyrSummon] 타이머 트리거"));
             Run("respawn", "wait 0.1");
             Assert.Empty(Living("Troll"));

@@ -24,13 +24,14 @@ public static class AnimationSpeedManager
             postfix: new HarmonyMethod(typeof(AnimationSpeedManager), nameof(UpdateSpeed)));
     }
 
-    /// <summary>Runs after the character's fixed update: the speed starts at 1 and goes through every handler.</summary>
+    /// <summary>Runs after the character's fixed update: the speed the game set goes through every handler to the animator.</summary>
     private static void UpdateSpeed(Character __instance)
     {
         var zanim = __instance.GetComponent<ZSyncAnimation>();
-        if (zanim == null) return;
-        double speed = 1.0;
+        var animator = __instance.GetComponentInChildren<Animator>(true);
+        if (zanim == null || animator == null) return;
+        double speed = zanim.GetSpeed();
         foreach (var (handler, _, _) in s_handlers.ToList()) speed = handler(__instance, speed);
-        zanim.SetSpeed((float)speed);
+        animator.speed = (float)speed;
     }
 }

@@ -251,7 +251,8 @@ public class Attack
     {
         if (m_attackDone) return;
         // The attack follows its animation, so a faster animation reaches the hit sooner.
-        m_time += dt * (m_zanim != null ? m_zanim.GetSpeed() : 1f);
+        Animator animator = m_character != null ? m_character.GetComponentInChildren<Animator>(true) : null;
+        m_time += dt * (animator != null ? animator.speed : 1f);
         if (!m_triggered && m_time >= m_attackHitTime)
         {
             m_triggered = true;

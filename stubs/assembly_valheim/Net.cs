@@ -279,11 +279,15 @@ public class ZSyncAnimation : MonoBehaviour
         m_animator?.SetTrigger(name);
     }
 
+    [NonSerialized] private float m_speed = 1f;
+
+    /// <summary>The speed the game sets; animation speed handlers work from it.</summary>
     public void SetSpeed(float speed)
     {
+        m_speed = speed;
         if (m_animator == null) m_animator = GetComponentInChildren<Animator>(true);
         if (m_animator != null) m_animator.speed = speed;
     }
 
-    public float GetSpeed() => m_animator != null ? m_animator.speed : 1f;
+    public float GetSpeed() => m_speed;
 }
