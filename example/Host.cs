@@ -21,6 +21,7 @@ namespace BossAddExample
         public static BaseUnityPlugin Plugin { get; private set; }
 
         private static readonly Dictionary<Character, Vector3> s_walkers = new Dictionary<Character, Vector3>();
+        private static readonly List<Character> s_flyers = new List<Character>();
         private static readonly Dictionary<Character, float> s_lastSpeed = new Dictionary<Character, float>();
         private static readonly FieldInfo s_setTarget = typeof(MonsterAI).GetField("m_targetCreature", BindingFlags.Instance | BindingFlags.NonPublic);
 
@@ -58,6 +59,14 @@ namespace BossAddExample
             int frames = Math.Max(1, (int)Math.Round(seconds / EngineLoop.Step));
             for (int i = 0; i < frames; i++)
             {
+                foreach (Character c in s_flyers.ToList())
+                {
+                    if (c == null || !c.IsFlying()) { s_flyers.Remove(c); continue; }
+                    // A creature taking off climbs to 15 m above the ground.
+                    float top = ZoneSystem.instance.GetGroundHeight(c.transform.position) + 15f;
+                    if (c.transform.position.y < top) c.transform.position += Vector3.up * Mathf.Min(6f * EngineLoop.Step, top - c.transform.position.y);
+                    else s_flyers.Remove(c);
+                }
                 foreach (var kv in s_walkers.ToList())
                 {
                     Character c = kv.Key;
@@ -204,15 +213,9 @@ namespace BossAddExample
             Character c = Find(t[1]);
             if (c == null) { Print($"no living '{t[1]}'"); return; }
             bool on = t.Count > 2 && t[2] == "on";
-            if (on)
-            {
-                c.transform.position += Vector3.up * 15f;
-                c.m_flying = true;
-            }
-            else
-            {
-                c.m_flying = false;
-            }
+            // Taking off, it rises over the next frames; landing, it falls to the ground.
+            c.m_flying = on;
+            if (on && !s_flyers.Contains(c)) s_flyers.Add(c);
             Print($"{c.name} flying {(on ? "on" : "off")} at {c.transform.position:F1}");
         }
 

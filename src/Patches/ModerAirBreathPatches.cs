@@ -135,6 +135,16 @@ namespace bossadd.Patches
             if (!dragon.IsFlying()) return;
             // 활성화 조건 C — Owner(호스트)만 피해 처리
             if (!dragon.IsOwner()) return;
+            // 활성화 조건 D — 지면 위 최소 고도 (낮게 나는 중에는 공중 브레스 없음)
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(dragon.transform.position, out float ground, 1000))
+            {
+                float altitude = dragon.transform.position.y - ground;
+                if (altitude < ModerConfig.AirBreathMinAltitude.Value)
+                {
+                    Plugin.Log.LogDebug($"[Dragon:공중브레스] 고도 미달 ({altitude:F1}m / {ModerConfig.AirBreathMinAltitude.Value}m) → 스킵");
+                    return;
+                }
+            }
 
             // 쿨타임 검사 (인스턴스별로 추적)
             int instanceId = dragon.gameObject.GetInstanceID();

@@ -112,7 +112,7 @@ public class Character : MonoBehaviour
     public virtual bool IsDodgeInvincible() => false;
     public virtual bool InDodge() => false;
     public bool IsFlying() => m_flying;
-    public bool IsOnGround() => !m_flying && ZoneSystem.instance != null && transform.position.y <= ZoneSystem.instance.GetGroundHeight(transform.position) + 0.05f;
+    public bool IsOnGround() => ZoneSystem.instance != null && transform.position.y <= ZoneSystem.instance.GetGroundHeight(transform.position) + 0.05f;
     public bool IsRunning() => m_running && m_moveDir.sqrMagnitude > 0.001f;
     public bool IsStaggering() => m_staggerTimer > 0f;
     public SEMan GetSEMan() => m_seman;
@@ -311,7 +311,7 @@ public class Humanoid : Character
         var weapon = GetCurrentWeapon();
         if (weapon == null) return false;
         var proto = secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-        if (proto == null || proto.m_attackType == Attack.AttackType.None) return false;
+        if (proto == null) return false;
         var attack = proto.Clone();
         if (!attack.Start(this, m_body, GetComponent<ZSyncAnimation>(), weapon, target)) return false;
         m_currentAttack = attack;

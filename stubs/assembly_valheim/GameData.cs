@@ -70,8 +70,8 @@ public static class GameData
         var bonemassThrow = Projectile("bonemass_throw_projectile", 10f, Dmg(blunt: 30f, poison: 40f), 3f);
         bonemassThrow.GetComponent<Projectile>().m_hitEffects = Effects(Prefab("vfx_blob_attack"));
         var ice = Projectile("dragon_ice_projectile", 2f, Dmg(frost: 30f, pierce: 10f), 0f);
-        var iceShard = Projectile("dragon_ice_shard", 0f, Dmg(frost: 10f), 0f);
-        ice.GetComponent<Projectile>().m_spawnOnHit = iceShard;
+        ice.GetComponent<Projectile>().m_spawnOnHit = Prefab("fx_eikthyr_stomp");
+        ice.AddComponent<ImpactEffect>();
         Projectile("GoblinKing_Beam_projectile", 0f, Dmg(fire: 15f, blunt: 5f), 0f);
         var meteor = Projectile("GoblinKing_Meteor_projectile", 5f, Dmg(fire: 40f, blunt: 20f), 4f);
         meteor.GetComponent<Projectile>().m_hitEffects = Effects(Prefab("fx_blobLava_explosion"));
@@ -294,6 +294,12 @@ public static class GameData
         Register(go);
         return go;
     }
+}
+
+/// <summary>The game's collision-impact damage; the stand-in world has no collisions, so it holds its data only.</summary>
+public class ImpactEffect : MonoBehaviour
+{
+    public HitData.DamageTypes m_damages;
 }
 
 /// <summary>Destroys its object m_timeout seconds after it wakes, as the game's effects do.</summary>
