@@ -86,6 +86,7 @@ namespace BossAdd.Tests
         {
             foreach (Character c in Character.GetAllCharacters().ToList())
                 if (c != null && !c.IsPlayer()) ZNetScene.instance.Destroy(c.gameObject);
+            foreach (Projectile p in UnityEngine.Object.FindObjectsOfType<Projectile>()) ZNetScene.instance.Destroy(p.gameObject);
             Host.Wait(0.05f);
             if (Player.m_localPlayer == null || Player.m_localPlayer.IsDead()) Game.instance.RequestRespawn(Vector3.zero);
             Player player = Player.m_localPlayer;

@@ -74,8 +74,10 @@ namespace UnityEngine
             }
         }
 
-        public static T FindObjectOfType<T>() where T : Object => EngineLoop.AllObjects().OfType<T>().FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => EngineLoop.AllObjects().OfType<T>().ToArray();
+        /// <summary>Active objects only, as in Unity (prefabs and inactive objects are left out).</summary>
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T[] FindObjectsOfType<T>() where T : Object =>
+            EngineLoop.AllObjects().OfType<T>().Where(o => (o as GameObject ?? (o as Component)?.gameObject)?.activeInHierarchy ?? true).ToArray();
     }
 
     public class ScriptableObject : Object
