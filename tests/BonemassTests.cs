@@ -146,12 +146,7 @@ namespace BossAdd.Tests
             var ooze = ObjectDB.instance.GetStatusEffect("MiniBonemassOoze".GetStableHashCode());
             Assert.Equal("오물투성이", ooze.m_name);
             Assert.Equal(5f, ooze.m_ttl);
-            Character boss = Spawn("Bonemass", 0, 3);
-            Run("block on");
-            var hit = new HitData { m_statusEffectHash = ooze.NameHash() };
-            hit.m_damage.m_blunt = 5f;
-            hit.SetAttacker(boss);
-            Player.m_localPlayer.Damage(hit);
+            BlockedHitWith(Spawn("Bonemass", 0, 3), ooze.NameHash());
             Assert.True(Printed("[Bonemass:끈적임] 클린 블록으로 무효화된 상태이상 복원"));
             Assert.True(Player.m_localPlayer.GetSEMan().HaveStatusEffect(ooze.NameHash()));
         }

@@ -7,10 +7,6 @@ namespace BossAdd.Tests
     {
         public EikthyrTests(GameWorldFixture f) : base(f) { Set("Eikthyr", "(Summon) Enabled", false); }
 
-        private static Vector3 Velocity => Player.m_localPlayer.GetComponent<Rigidbody>().velocity;
-        private static void SetDodge(bool on) =>
-            typeof(Player).GetField("m_dodgeInvincible", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(Player.m_localPlayer, on);
-
         [Fact]
         public void HornSwingLaunchesThePlayerUpAndAway()
         {
@@ -119,13 +115,7 @@ namespace BossAdd.Tests
             Assert.Equal(bossadd.ModerConfig.FearShockDuration.Value, shock.m_ttl);
             Assert.Equal(-bossadd.ModerConfig.FearShockSlowPercent.Value / 100f, shock.m_speedModifier, 3);
 
-            Character boss = Spawn("Eikthyr", 0, 3);
-            Run("block on");
-            var hit = new HitData { m_statusEffectHash = shock.NameHash() };
-            hit.m_damage.m_blunt = 5f;
-            hit.SetAttacker(boss);
-            Player.m_localPlayer.Damage(hit);
-            Run("block off");
+            BlockedHitWith(Spawn("Eikthyr", 0, 3), shock.NameHash());
             Assert.True(Printed("blocked 5 damage"));
             Assert.True(Player.m_localPlayer.GetSEMan().HaveStatusEffect(shock.NameHash()));
         }

@@ -107,15 +107,14 @@ namespace BossAdd.Tests
         public void TakeoffShockwaveSparesADodgingPlayer()
         {
             Set("Moder", "(Dragon Shockwave) Enabled", true);
-            var dodge = typeof(Player).GetField("m_dodgeInvincible", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             FlyingDragon(12);
             Assert.True(Printed("+ ExpandingRingVFX at (0.0, 0.1, 12.0)"));
             Assert.Equal(1, Count(Lines, "Player(Clone) took 40 damage (blunt 40)"));
 
             Clear();
-            dodge.SetValue(Player.m_localPlayer, true);
+            SetDodge(true);
             FlyingDragon(12);
-            dodge.SetValue(Player.m_localPlayer, false);
+            SetDodge(false);
             Assert.True(Printed("+ ExpandingRingVFX"));
             Assert.Equal(0, Count(Lines, "took 40 damage"));
         }

@@ -78,6 +78,20 @@ namespace BossAdd.Tests
             target.Damage(hit);
         }
 
+        /// <summary>The attacker lands a 5-blunt hit carrying the status effect on the player, who blocks it cleanly.</summary>
+        protected void BlockedHitWith(Character attacker, int statusEffectHash)
+        {
+            Run("block on");
+            var hit = new HitData { m_statusEffectHash = statusEffectHash };
+            hit.m_damage.m_blunt = 5f;
+            hit.SetAttacker(attacker);
+            Player.m_localPlayer.Damage(hit);
+            Run("block off");
+        }
+
+        protected static void SetDodge(bool on) =>
+            typeof(Player).GetField("m_dodgeInvincible", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(Player.m_localPlayer, on);
+
         protected static List<Character> Living(string prefab) =>
             Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == prefab).ToList();
 

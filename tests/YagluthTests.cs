@@ -92,13 +92,8 @@ namespace BossAdd.Tests
         [Fact]
         public void CleanBlockKeepsTheCurseOnTheHit()
         {
-            Character boss = Spawn("GoblinKing", 0, 3);
             var curse = ObjectDB.instance.GetStatusEffect("YagluthCurse".GetStableHashCode());
-            Run("block on");
-            var hit = new HitData { m_statusEffectHash = curse.NameHash() };
-            hit.m_damage.m_blunt = 5f;
-            hit.SetAttacker(boss);
-            Player.m_localPlayer.Damage(hit);
+            BlockedHitWith(Spawn("GoblinKing", 0, 3), curse.NameHash());
             Assert.True(Printed("Player(Clone) blocked 5 damage"));
             Assert.True(Effects.HaveStatusEffect(curse.NameHash()));
         }
