@@ -9,9 +9,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
-using BossAddExample;
-using UnityEngine;
-using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
