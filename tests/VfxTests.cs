@@ -53,7 +53,7 @@ namespace BossAdd.Tests
         [Fact]
         public void ExpandingRingGrowsByItsCurveAndRemovesItself()
         {
-            GameObject ring = ExpandingRingVFX.Create(Vector3.zero, 10f, Color.red, 1f, 2f);
+            GameObject ring = ExpandingRingVFX.Create(Vector3.zero, 10f, new Color(1f, 0f, 0f, 1f), 1f, 2f);
             Host.Wait(0.5f);
             LineRenderer line = ring.GetComponentsInChildren<LineRenderer>(true)[0];
             float radius = new Vector3(line.GetPosition(0).x, 0f, line.GetPosition(0).z).magnitude;

@@ -29,7 +29,7 @@ namespace UnityEngine
         private readonly HashSet<string> m_keywords = new HashSet<string>();
         public Shader shader;
 
-        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; m_colors["_Color"] = Color.white; }
+        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; m_colors["_Color"] = new Color(1f, 1f, 1f, 1f); }
         public Material(Material source)
         {
             shader = source.shader;
@@ -40,10 +40,9 @@ namespace UnityEngine
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string name) => m_colors.ContainsKey(name);
-        public Color GetColor(string name) => m_colors.TryGetValue(name, out var c) ? c : Color.black;
+        public Color GetColor(string name) => m_colors.TryGetValue(name, out var c) ? c : new Color(0f, 0f, 0f, 1f);
         public void SetColor(string name, Color value) => m_colors[name] = value;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
         /// <summary>Adds a colour property, as a shader that declares it would have.</summary>
         public Material WithProperty(string name, Color value) { m_colors[name] = value; return this; }
     }
@@ -52,8 +51,7 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
         public void SetColor(string name, Color value) => m_colors[name] = value;
-        public Color GetColor(string name) => m_colors.TryGetValue(name, out var c) ? c : Color.black;
-        public void Clear() => m_colors.Clear();
+        public Color GetColor(string name) => m_colors.TryGetValue(name, out var c) ? c : new Color(0f, 0f, 0f, 1f);
     }
 
     public class Renderer : Component
@@ -74,7 +72,6 @@ namespace UnityEngine
             }
             set => m_materials = new[] { value };
         }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Bounds bounds => new Bounds(transform.position, Vector3.Scale(m_size, transform.lossyScale));
         public void GetPropertyBlock(MaterialPropertyBlock block)
         {
@@ -88,7 +85,6 @@ namespace UnityEngine
         }
     }
 
-    public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
 
@@ -97,7 +93,7 @@ namespace UnityEngine
         public bool loop;
         public bool useWorldSpace = true;
         public float widthMultiplier = 1f;
-        public Color startColor = Color.white, endColor = Color.white;
+        public Color startColor = new Color(1f, 1f, 1f, 1f), endColor = new Color(1f, 1f, 1f, 1f);
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public bool receiveShadows = true;
         public Vector3[] m_positions = new Vector3[0];
@@ -106,20 +102,14 @@ namespace UnityEngine
         public Vector3 GetPosition(int index) => m_positions[index];
     }
 
-    public enum LightType { Spot, Directional, Point }
     public sealed class Light : Behaviour
     {
-        public Color color = Color.white;
-        public float intensity = 1f;
-        public float range = 10f;
+        public Color color = new Color(1f, 1f, 1f, 1f);
     }
 
     public sealed class TextMesh : Component
     {
         public string text = "";
-        public Color color = Color.white;
-        public float characterSize = 1f;
-        public int fontSize;
     }
 
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
@@ -133,7 +123,7 @@ namespace UnityEngine
         public ParticleSystemScalingMode m_scalingMode = ParticleSystemScalingMode.Local;
         public float m_startSizeMultiplier = 1f;
         public MinMaxCurve m_startSize = new MinMaxCurve(1f);
-        public MinMaxGradient m_startColor = new MinMaxGradient(Color.white);
+        public MinMaxGradient m_startColor = new MinMaxGradient(new Color(1f, 1f, 1f, 1f));
         public float m_duration = 1f;
         public MinMaxCurve m_startLifetime = new MinMaxCurve(1f);
         public bool m_loop;
@@ -145,11 +135,6 @@ namespace UnityEngine
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
-        public bool isPlaying => m_playing;
-        public void Play() => m_playing = true;
-        public void Stop() => m_playing = false;
-        public void Stop(bool withChildren) => m_playing = false;
-        public void Clear() { }
 
         public struct MainModule
         {
@@ -214,8 +199,6 @@ namespace UnityEngine
         }
         public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void SetPixels(Color[] colors) { Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length)); }
-        public Color GetPixel(int x, int y) => m_pixels[y * m_width + x];
-        public void SetPixel(int x, int y, Color c) => m_pixels[y * m_width + x] = c;
         public void Apply() { }
 
         /// <summary>Copies pixels of the active render texture at (source) into this texture at (destX, destY).</summary>
@@ -258,7 +241,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect textureRect { get; private set; }
-        public Rect rect => textureRect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
@@ -277,7 +259,6 @@ namespace UnityEngine
         /// <summary>Raised with each trigger set, so the character that owns the animator can play it.</summary>
         [NonSerialized] public Action<string> m_onTrigger;
         public void SetTrigger(string name) { m_triggers.Add(name); m_onTrigger?.Invoke(name); }
-        public void ResetTrigger(string name) => m_triggers.Remove(name);
     }
 
     public sealed class AssetBundle : Object { }
@@ -285,7 +266,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
         public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
     }
 
@@ -308,7 +288,6 @@ namespace UnityEngine
     {
         private Vector3 m_velocity, m_angularVelocity;
         public bool isKinematic;
-        public bool useGravity = true;
         public float mass = 1f;
 
         public Vector3 velocity
@@ -325,17 +304,12 @@ namespace UnityEngine
             set => m_angularVelocity = value;
         }
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
         public void MovePosition(Vector3 position) => transform.position = position;
-        public void AddForce(Vector3 force) { if (!isKinematic) m_velocity += force / Math.Max(mass, 1e-4f); }
     }
 
     public struct RaycastHit
     {
         public Vector3 point;
-        public Vector3 normal;
-        public float distance;
-        public Collider collider;
     }
 
     public struct LayerMask
@@ -373,22 +347,17 @@ namespace UnityEngine
                 if (p.y <= h)
                 {
                     hitInfo.point = new Vector3(p.x, h, p.z);
-                    hitInfo.normal = Vector3.up;
-                    hitInfo.distance = d;
                     return true;
                 }
             }
             return false;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) =>
-            Raycast(origin, direction, out hitInfo, maxDistance, ~0);
     }
 
     public static class PlayerPrefs
     {
         private static readonly Dictionary<string, string> s_strings = new Dictionary<string, string>();
         public static string GetString(string key, string defaultValue) => s_strings.TryGetValue(key, out var v) ? v : defaultValue;
-        public static string GetString(string key) => GetString(key, "");
         public static void SetString(string key, string value) => s_strings[key] = value;
     }
 }

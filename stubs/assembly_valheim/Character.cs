@@ -104,8 +104,6 @@ public class Character : MonoBehaviour
 
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
     public virtual bool IsPlayer() => false;
-    public bool IsBoss() => m_boss;
-    public Faction GetFaction() => m_faction;
     public virtual bool IsDead() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("dead", false);
     public virtual bool InAttack() => false;
     public virtual bool IsBlocking() => false;
@@ -121,10 +119,7 @@ public class Character : MonoBehaviour
     public float GetRadius() => m_collider != null ? m_collider.radius * transform.lossyScale.x : 0.5f;
     public float GetHeight() => m_collider != null ? m_collider.height * transform.lossyScale.y : 2f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * (GetHeight() * 0.5f);
-    public Vector3 GetMoveDir() => m_moveDir;
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
-    public void SetRun(bool run) => m_running = run;
-    public Vector3 GetVelocity() => m_body != null ? m_body.velocity : Vector3.zero;
 
     public int GetLevel() => m_nview.GetZDO().GetInt("level", 1);
 

@@ -64,7 +64,6 @@ public class HitData
 
     public HitData Clone() => (HitData)MemberwiseClone();
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
-    public bool HaveAttacker() => !m_attacker.IsNone();
     public Character GetAttacker()
     {
         if (m_attacker.IsNone() || ZNetScene.instance == null) return null;
@@ -159,7 +158,6 @@ public class Inventory
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool AddItem(ItemDrop.ItemData item) { m_inventory.Add(item); return true; }
-    public void RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
     public float GetTotalWeight() => m_inventory.Sum(i => i.m_shared.m_weight * i.m_stack);
 }
 
@@ -193,7 +191,6 @@ public class EffectList
         return list.ToArray();
     }
 
-    public bool HasEffects() => m_effectPrefabs.Any(e => e != null && e.m_enabled && e.m_prefab != null);
 }
 
 [Serializable]
@@ -435,7 +432,7 @@ public class Projectile : MonoBehaviour, IProjectile
             var p = ClosestOnSegment(from, to, c.GetCenterPoint());
             var center = c.GetCenterPoint();
             var flat = new Vector3(p.x - center.x, 0f, p.z - center.z);
-            if (flat.magnitude <= c.GetRadius() + m_rayRadius && Mathf.Abs(p.y - center.y) <= c.GetHeight() * 0.5f + m_rayRadius)
+            if (flat.magnitude <= c.GetRadius() + m_rayRadius && Math.Abs(p.y - center.y) <= c.GetHeight() * 0.5f + m_rayRadius)
             {
                 transform.position = p;
                 OnHit(col, p, false, -m_vel.normalized);
@@ -514,8 +511,8 @@ public class SpawnAbility : MonoBehaviour, IProjectile
         {
             if (m_spawnPrefab.Length == 0) break;
             var prefab = m_spawnPrefab[UnityEngine.Random.Range(0, m_spawnPrefab.Length)];
-            var circle = UnityEngine.Random.insideUnitCircle * m_spawnRadius;
-            var point = target + new Vector3(circle.x, 0f, circle.y);
+            var circle = UnityEngine.Random.insideUnitCircle;
+            var point = target + new Vector3(circle.x, 0f, circle.y) * m_spawnRadius;
             var go = Instantiate(prefab, point + Vector3.up * m_spawnHeight, Quaternion.identity);
             var projectile = go.GetComponent<Projectile>();
             if (projectile != null) SetupProjectile(projectile, point);

@@ -46,17 +46,13 @@ public class ZDO
     private T Get<T>(string name, T defaultValue) => m_values.TryGetValue(name, out var v) && v is T t ? t : defaultValue;
     public void Set(string name, bool value) => m_values[name] = value;
     public void Set(string name, int value) => m_values[name] = value;
-    public void Set(string name, long value) => m_values[name] = value;
     public void Set(string name, float value) => m_values[name] = value;
     public void Set(string name, string value) => m_values[name] = value;
-    public void Set(string name, Vector3 value) => m_values[name] = value;
     public void Set(string name, ZDOID value) => m_values[name] = value;
     public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => Get(name, defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => Get(name, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => Get(name, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name, defaultValue);
     public ZDOID GetZDOID(string name) => Get(name, ZDOID.None);
 }
 
@@ -111,9 +107,7 @@ public class ZNet : MonoBehaviour
     }
 
     public static long GetUID() => s_uid;
-    public bool IsServer() => true;
     public double GetTimeSeconds() => Time.time;
-    public List<ZNetPeer> GetPeers() => m_peers;
 }
 
 public class ZRoutedRpc
@@ -122,7 +116,6 @@ public class ZRoutedRpc
     public const long Everybody = 0L;
     private readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
 
-    public void Register(string name, Action<long> f) => m_functions[name] = (s, a) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (s, a) => f(s, (T)a[0]);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = (s, a) => f(s, (T)a[0], (U)a[1]);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]);
@@ -136,7 +129,6 @@ public class ZRoutedRpc
         else Debug.LogWarning("ZRoutedRpc: no handler for " + methodName);
     }
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
 }
 
 public class ZNetView : MonoBehaviour
@@ -165,7 +157,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.GetUID());
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
     /// <summary>A view destroyed through ZNetScene takes its ZDO along; one destroyed directly stays listed in the scene.</summary>
@@ -188,7 +179,6 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     private Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -196,7 +186,7 @@ public class ZNetScene : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        foreach (var p in m_prefabs.Concat(m_nonNetViewPrefabs)) m_namedPrefabs[p.name.GetStableHashCode()] = p;
+        foreach (var p in m_prefabs) m_namedPrefabs[p.name.GetStableHashCode()] = p;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -57,7 +57,6 @@ public class StatusEffect : ScriptableObject
     }
 
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
-    public float GetRemaningTime() => m_ttl - m_time;
     public void ResetTime() => m_time = 0f;
 
     public virtual void Stop()
