@@ -91,6 +91,7 @@ namespace BossAdd.Tests
             Assert.Equal(YagluthHeadPatternPhase.Resolved, YagluthHeadState.GetPhase(_boss));
             Assert.True(Printed("[MessageHud] Center: 야글루스가 10초 간 무력화 되었습니다"));
             Assert.False(((Humanoid)_boss).StartAttack(Player.m_localPlayer, false));
+            Assert.True(Printed("+ fx_chainlightning_hit(Clone)"));
             float health = _boss.GetHealth();
             Hit(_boss, 100);
             Assert.Equal(health - 100f, _boss.GetHealth());

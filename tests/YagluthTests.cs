@@ -63,6 +63,16 @@ namespace BossAdd.Tests
         }
 
         [Fact]
+        public void RingsKeepTheirTwoSecondGap()
+        {
+            Spawn("GoblinKing", 0, 20);
+            Run("attack GoblinKing nova", "wait 1.1", "attack GoblinKing nova", "wait 1");
+            Assert.Equal(1, Count(Lines, "저주 링 발동"));
+            Run("wait 1", "attack GoblinKing nova", "wait 1");
+            Assert.Equal(2, Count(Lines, "저주 링 발동"));
+        }
+
+        [Fact]
         public void RingSparesPlayersInsideItsStartRollingOrInTheAir()
         {
             Spawn("GoblinKing", 0, 10);
