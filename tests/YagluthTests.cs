@@ -139,8 +139,12 @@ namespace BossAdd.Tests
             Character boss = Spawn("GoblinKing", 0, 20);
             Set("Yagluth", "(Forced Pattern) Message", "Yagluth calls the heads");
             Hit(boss, 5100);
+            for (int i = 0; i < 150 && !Printed("클론 포효 시작됨"); i++) Host.Wait(0.02f);
+            boss.Stagger(Vector3.zero);
+            Assert.False(boss.IsStaggering());
             Run("wait 3");
             Assert.True(Printed("[GoblinKing:강제패턴] 클론 포효 발동 확정 성공"));
+            Assert.True(Printed("스태거 억제 1회"));
             Assert.True(Printed("[MessageHud] Center: Yagluth calls the heads"));
             Assert.True(boss.GetComponent<ZNetView>().GetZDO().GetBool("bossadd_yagluth_forcedpattern_triggered"));
             Hit(boss, 500);
