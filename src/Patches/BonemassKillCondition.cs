@@ -15,7 +15,7 @@ namespace bossadd.Patches
     public static class BonemassSplitState
     {
         private const string K_SplitFired = "bossadd_bm_split_fired";
-        internal const string K_ParentZdoid = "bossadd_bm_parent_zdoid";
+        private const string K_ParentZdoid = "bossadd_bm_parent_zdoid";
 
         /// <summary>Bosses with no ZDO fall back to their instance ID for this session.</summary>
         private static readonly HashSet<int> s_firedWithoutZdo = new HashSet<int>();
@@ -39,15 +39,14 @@ namespace bossadd.Patches
             ZDOMan.instance?.ForceSendZDO(boss.GetZDOID());
         }
 
-        /// <summary>Returns the Bonemass a mini was split from, or null when it is gone.</summary>
-        internal static Character ResolveParent(Character mini, out bool hasParent)
+        /// <summary>The ZDOID of the Bonemass a mini was split from; None for a mini that never was.</summary>
+        internal static ZDOID ParentId(Character mini) =>
+            mini.GetComponent<ZNetView>()?.GetZDO()?.GetZDOID(K_ParentZdoid) ?? ZDOID.None;
+
+        /// <summary>Returns that Bonemass, or null when it is gone.</summary>
+        internal static Character ResolveParent(ZDOID parentId)
         {
-            hasParent = false;
-            ZDO zdo = mini.GetComponent<ZNetView>()?.GetZDO();
-            if (zdo == null || ZNetScene.instance == null) return null;
-            ZDOID parentId = zdo.GetZDOID(K_ParentZdoid);
-            if (parentId.IsNone()) return null;
-            hasParent = true;
+            if (parentId.IsNone() || ZNetScene.instance == null) return null;
             GameObject go = ZNetScene.instance.FindInstance(parentId);
             return go != null ? go.GetComponent<Character>() : null;
         }
@@ -72,8 +71,10 @@ namespace bossadd.Patches
             if (ZNetScene.instance == null) return;
             foreach (Character mini in OwnedLivingMinis())
             {
-                Character parent = ResolveParent(mini, out bool hasParent);
-                if (!hasParent || (parent != null && !parent.IsDead())) continue;
+                ZDOID parentId = ParentId(mini);
+                if (parentId.IsNone()) continue;
+                Character parent = ResolveParent(parentId);
+                if (parent != null && !parent.IsDead()) continue;
                 Plugin.Log.LogInfo($"[Bonemass:분열] 부모 본매스가 없는 고아 미니 '{mini.name}' 제거");
                 ZNetScene.instance.Destroy(mini.gameObject);
             }
@@ -122,7 +123,7 @@ namespace bossadd.Patches
             float leash = BonemassConfig.MiniLeashDistance.Value;
             foreach (Character mini in BonemassSplitState.OwnedLivingMinis())
             {
-                Character parent = BonemassSplitState.ResolveParent(mini, out _);
+                Character parent = BonemassSplitState.ResolveParent(BonemassSplitState.ParentId(mini));
                 if (parent == null || parent.IsDead()) continue;
                 Vector3 away = mini.transform.position - parent.transform.position;
                 float distance = away.magnitude;
@@ -166,9 +167,9 @@ namespace bossadd.Patches
             if (!__instance.IsOwner()) return;
             int index = MiniBonemassVariants.IndexOf(Utils.GetPrefabName(__instance.gameObject));
             if (index < 0) return;
-            Character boss = BonemassSplitState.ResolveParent(__instance, out bool hasParent);
-            if (!hasParent) return;
-            ZDOID bossId = __instance.GetComponent<ZNetView>().GetZDO().GetZDOID(BonemassSplitState.K_ParentZdoid);
+            ZDOID bossId = BonemassSplitState.ParentId(__instance);
+            if (bossId.IsNone()) return;
+            Character boss = BonemassSplitState.ResolveParent(bossId);
 
             if (BonemassConfig.KillOrderEnabled.Value && boss != null && !boss.IsDead())
             {
@@ -196,8 +197,7 @@ namespace bossadd.Patches
                 if (c == null || c == except || c.IsDead()) continue;
                 int i = MiniBonemassVariants.IndexOf(Utils.GetPrefabName(c.gameObject));
                 if (i < 0) continue;
-                ZDO zdo = c.GetComponent<ZNetView>()?.GetZDO();
-                if (zdo == null || zdo.GetZDOID(BonemassSplitState.K_ParentZdoid) != bossId) continue;
+                if (BonemassSplitState.ParentId(c) != bossId) continue;
                 if (lowest < 0 || i < lowest) lowest = i;
             }
             return lowest;
