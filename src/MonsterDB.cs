@@ -311,19 +311,6 @@ namespace bossadd
             return clone;
         }
 
-        private static void ScaleAttackRange(Attack attack, float mult)
-        {
-            if (attack == null || s_attackRangeField == null)
-            {
-                return;
-            }
-
-            // The field value comes back boxed and is unboxed to float; without the field this
-            // method does nothing.
-            float range = (float)(s_attackRangeField.GetValue(attack) ?? 0f);
-            s_attackRangeField.SetValue(attack, range * mult);
-        }
-
         /// <summary>
         /// Returns 0 when the attack or the field is missing, and is used only for logging.
         /// </summary>
