@@ -37,14 +37,20 @@ namespace BossAdd.Tests
             Assert.False(Printed("발사!"));
         }
 
+        /// <summary>Eikthyr at 48% health, z metres from the player, stomps; every stomp calls lightning.</summary>
+        private void StompBelowThreshold(float z)
+        {
+            Set("Eikthyr", "(Lightning) ProcChance", 100);
+            Spawn("Eikthyr", 0, z).SetHealth(240);
+            Run("attack Eikthyr stomp");
+        }
+
         [Fact]
         public void StompBelowThresholdCallsLightningOnPlayersOutsideTheSafeZone()
         {
-            Set("Eikthyr", "(Lightning) ProcChance", 100);
             Set("Eikthyr", "(Lightning) Count", 2);
-            Character boss = Spawn("Eikthyr", 0, 15);
-            boss.SetHealth(240);
-            Run("attack Eikthyr stomp", "wait 0.4");
+            StompBelowThreshold(15);
+            Run("wait 0.4");
             Assert.True(Printed("[Phase2] 번개 공격 발동!"));
             Assert.False(Printed("+ lightningAOE"));
             Run("wait 1.2");
@@ -57,17 +63,14 @@ namespace BossAdd.Tests
         [Fact]
         public void LightningSparesPlayersInsideTheSafeZoneAndStopsAtDeath()
         {
-            Set("Eikthyr", "(Lightning) ProcChance", 100);
-            Character boss = Spawn("Eikthyr", 0, 5);
-            boss.SetHealth(240);
-            Run("attack Eikthyr stomp", "wait 2");
+            StompBelowThreshold(5);
+            Run("wait 2");
             Assert.True(Printed("[Phase2] 번개 공격 발동!"));
             Assert.False(Printed("+ lightningAOE"));
 
             Clear();
-            boss = Spawn("Eikthyr", 0, 15);
-            boss.SetHealth(240);
-            Run("attack Eikthyr stomp", "wait 0.5", "die", "wait 2");
+            StompBelowThreshold(15);
+            Run("wait 0.5", "die", "wait 2");
             Assert.True(Printed("[Phase2] 코루틴 취소"));
             Assert.False(Printed("+ lightningAOE"));
         }
