@@ -166,6 +166,22 @@ namespace BossAdd.Tests
         }
 
         [Fact]
+        public void OnlyMinisThatLiveOrAreStillToComeHoldTheDeath()
+        {
+            Character boss = Spawn("Bonemass", 0, 20);
+            Hit(boss, 2600);
+            Hit(Mini("Red"), 5000);
+            Hit(boss, 5000);
+            Assert.False(boss.IsDead());
+            Assert.True(Printed("미니 4마리 생존 — 본매스 사망 차단(체력 1)"));
+            Host.Wait(0.6f);
+            foreach (string c in Colors.Skip(1)) ZNetScene.instance.Destroy(Mini(c).gameObject);
+            Host.Wait(0.05f);
+            Hit(boss, 10);
+            Assert.True(boss.IsDead());
+        }
+
+        [Fact]
         public void KillingOutOfOrderHealsBonemass()
         {
             Character boss = Split();

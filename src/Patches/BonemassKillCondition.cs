@@ -2,9 +2,10 @@
  * The kill condition of a split Bonemass. BonemassSplitState keeps the once-per-boss split mark in
  * the boss's ZDO and removes minis whose parent is gone. MiniBonemassKillTracker counts the minis
  * each split boss still waits for: five at the split, one less for each mini that could not spawn
- * or has died. While that count is above zero, BossBlockPatch stops Bonemass's death and leaves it
- * at 1 health. Minis are to be killed from red to blue; a kill out of order heals the boss. A mini
- * takes damage only from players, and one that strays past the leash is put back beside its boss.
+ * or has died. While that count is above zero and minis of the split still live or are still to
+ * come, BossBlockPatch stops Bonemass's death and leaves it at 1 health. Minis are to be killed from
+ * red to blue; a kill out of order heals the boss. A mini takes damage only from players, and one
+ * that strays past the leash is put back beside its boss.
  */
 using System.Collections.Generic;
 using HarmonyLib;
@@ -51,6 +52,18 @@ namespace bossadd.Patches
             return go != null ? go.GetComponent<Character>() : null;
         }
 
+        /// <summary>The living minis split from that Bonemass, whoever owns them.</summary>
+        internal static List<Character> LivingMinis(ZDOID parentId)
+        {
+            var minis = new List<Character>();
+            foreach (Character c in Character.GetAllCharacters())
+            {
+                if (c == null || c.IsDead() || !MiniBonemassVariants.IsMini(Utils.GetPrefabName(c.gameObject))) continue;
+                if (ParentId(c) == parentId) minis.Add(c);
+            }
+            return minis;
+        }
+
         internal static List<Character> OwnedLivingMinis()
         {
             var minis = new List<Character>();
@@ -87,10 +100,14 @@ namespace bossadd.Patches
         private static readonly Dictionary<ZDOID, int> s_remaining = new Dictionary<ZDOID, int>();
         // OnMiniDied carries no boss; a failed spawn always belongs to the split running now.
         private static ZDOID s_lastSplitBoss = ZDOID.None;
+        private static float s_lastSplitTime;
+        /// <summary>SpawnAllVariants places one mini every 0.1 s, so the fifth comes 0.4 s after the split.</summary>
+        private const float SpawnSpan = 0.5f;
 
         public static void OnSplitFired(Character boss, int expected)
         {
             s_lastSplitBoss = boss.GetZDOID();
+            s_lastSplitTime = Time.time;
             s_remaining[s_lastSplitBoss] = expected;
         }
 
@@ -103,6 +120,9 @@ namespace bossadd.Patches
             s_remaining[bossId] = left;
             if (left == 0) Plugin.Log.LogInfo("[Bonemass:처치조건] 미니 전부 처치 — 본매스 처치 가능");
         }
+
+        /// <summary>The boss's split is still placing its minis.</summary>
+        internal static bool StillSpawning(Character boss) => boss.GetZDOID() == s_lastSplitBoss && Time.time - s_lastSplitTime < SpawnSpan;
 
         internal static int Remaining(Character boss) => s_remaining.TryGetValue(boss.GetZDOID(), out int left) ? left : 0;
 
@@ -137,7 +157,7 @@ namespace bossadd.Patches
     }
 
     /// <summary>
-    /// Bonemass cannot die while minis of its split are still to be killed: the death is skipped,
+    /// Bonemass cannot die while minis of its split live or are still to come: the death is skipped,
     /// marked for BonemassSplitDeathCleanupPatch, and the boss keeps 1 health.
     /// </summary>
     [HarmonyPatch(typeof(Character), "OnDeath")]
@@ -150,6 +170,10 @@ namespace bossadd.Patches
             if (Utils.GetPrefabName(__instance.gameObject) != "Bonemass") return true;
             int left = MiniBonemassKillTracker.Remaining(__instance);
             if (left <= 0) return true;
+            // A mini that went without dying (its zone unloaded, another Bonemass's death cleanup)
+            // is never counted out, so once the split has placed its minis only the living ones count.
+            if (!MiniBonemassKillTracker.StillSpawning(__instance)) left = BonemassSplitState.LivingMinis(__instance.GetZDOID()).Count;
+            if (left == 0) return true;
             BonemassSplitDeathCleanupPatch.MarkBossBlocked(__instance.gameObject.GetInstanceID());
             __instance.SetHealth(1f);
             Plugin.Log.LogInfo($"[Bonemass:처치조건] 미니 {left}마리 생존 — 본매스 사망 차단(체력 1)");
@@ -192,12 +216,10 @@ namespace bossadd.Patches
         private static int LowestLivingIndex(ZDOID bossId, Character except)
         {
             int lowest = -1;
-            foreach (Character c in Character.GetAllCharacters())
+            foreach (Character c in BonemassSplitState.LivingMinis(bossId))
             {
-                if (c == null || c == except || c.IsDead()) continue;
+                if (c == except) continue;
                 int i = MiniBonemassVariants.IndexOf(Utils.GetPrefabName(c.gameObject));
-                if (i < 0) continue;
-                if (BonemassSplitState.ParentId(c) != bossId) continue;
                 if (lowest < 0 || i < lowest) lowest = i;
             }
             return lowest;
