@@ -32,6 +32,17 @@ namespace BossAdd.Tests
         }
 
         [Fact]
+        public void BeamBelowTheVanillaRateEndsAfterItsOwnShots()
+        {
+            Set("Yagluth", "(Beam) FireRateMultiplier", 0.5);
+            Spawn("GoblinKing", 0, 20);
+            Run("attack GoblinKing beam");
+            Run("wait 4");
+            Assert.True(Printed("발사 시퀀스 완료 — 목표 5발/실제 5발"));
+            Assert.Equal(5, Count(Lines, "+ GoblinKing_Beam_projectile(Clone)"));
+        }
+
+        [Fact]
         public void BeamShotsCarryTheBeamSettingsAndBlockingDoesNotCoolTheirFire()
         {
             Spawn("GoblinKing", 0, 15);

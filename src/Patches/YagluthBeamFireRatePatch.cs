@@ -1,8 +1,8 @@
 /*
  * Reshapes a beam attack's projectile bursts into more, faster shots over about the same time,
- * then restores the original values when the sequence ends. ConfigureBurstsForBeam saves the
- * original burst count and interval in s_pending, keyed by the Attack, and writes the new values;
- * while that entry exists, IsBeamAttack is true. After each UpdateProjectile, a postfix fires
+ * then restores the original values, with no more bursts than were fired, when the sequence
+ * ends. ConfigureBurstsForBeam saves the original burst count and interval in s_pending, keyed by
+ * the Attack, and writes the new values; while that entry exists, IsBeamAttack is true. After each UpdateProjectile, a postfix fires
  * shots that frame delays left behind. Once the fired count reaches the target, it restores the
  * values and ends the steering session. A postfix on Stop does the same when the attack is cut
  * short.
@@ -105,8 +105,10 @@ namespace bossadd.Patches
         private static void CleanupAndRestore(Attack attack, Restore r, string reason)
         {
             // Restores the originals and drops the entry so IsBeamAttack turns false, then ends
-            // the boss's steering session if the character field can be read.
-            s_burstsField?.SetValue(attack, r.OrigBursts);
+            // the boss's steering session if the character field can be read. The burst count
+            // never goes back above the shots fired, or the attack's own loop would fire again.
+            int fired = (int)(s_burstsFiredField?.GetValue(attack) ?? r.OrigBursts);
+            s_burstsField?.SetValue(attack, Mathf.Min(r.OrigBursts, fired));
             s_intervalField?.SetValue(attack, r.OrigInterval);
             s_pending.Remove(attack);
             if (s_charField?.GetValue(attack) is Character character)
