@@ -46,8 +46,10 @@ namespace BossAddExample
             Paths.ConfigPath = configDir;
             Debug.Sink = Print;
             BepInEx.Logging.Logger.Listeners.Add(new Listener());
-            EngineLoop.Spawned += go => { if (go.transform.parent == null) Print($"+ {go.name} at {go.transform.position:F1}"); };
-            EngineLoop.Destroyed += go => { if (go.transform.parent == null) Print($"- {go.name} at {go.transform.position:F1}"); };
+            // An object shown at its spawn is shown at its end too, even if it was attached to another since.
+            var shown = new HashSet<int>();
+            EngineLoop.Spawned += go => { if (go.transform.parent == null && shown.Add(go.GetInstanceID())) Print($"+ {go.name} at {go.transform.position:F1}"); };
+            EngineLoop.Destroyed += go => { if (shown.Remove(go.GetInstanceID()) | go.transform.parent == null) Print($"- {go.name} at {go.transform.position:F1}"); };
             Plugin = Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "BossAdd.dll")).Single();
             World.Boot(Vector3.zero);
             EngineLoop.Frame();

@@ -83,6 +83,20 @@ namespace BossAdd.Tests
         }
 
         [Fact]
+        public void EnervateEffectPlaysUntilItsSyncedEnd()
+        {
+            StartPattern();
+            Kill(Wrong);
+            Run("wait 3.5");
+            Kill(Wrong);
+            Run("wait 4.9");
+            Assert.Single(Lines, l => l.Contains("탈력 이펙트 생성(지속형)"));
+            Assert.False(Printed("- fx_summon_skeleton(Clone)"));
+            Run("wait 0.2");
+            Assert.True(Printed("- fx_summon_skeleton(Clone)"));
+        }
+
+        [Fact]
         public void RightHeadStunsTheBossAndEndsItsInvulnerability()
         {
             StartPattern();

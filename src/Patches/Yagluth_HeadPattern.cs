@@ -203,13 +203,16 @@ namespace bossadd.Patches
                 return;
 
             // Forces every particle system, inactive children included, to loop with no stop
-            // action. The one-shot effect then keeps playing until SyncTick destroys it.
+            // action, and takes the instance's own timer away. The one-shot effect then keeps
+            // playing until SyncTick destroys it.
             foreach (ParticleSystem ps in go.GetComponentsInChildren<ParticleSystem>(true))
             {
                 ParticleSystem.MainModule main = ps.main;
                 main.loop = true;
                 main.stopAction = ParticleSystemStopAction.None;
             }
+            foreach (TimedDestruction timer in go.GetComponentsInChildren<TimedDestruction>(true))
+                UnityEngine.Object.DestroyImmediate(timer);
             BossVFXManager.ApplyParticleScale(go, YagluthConfig.EnervateVFXScale.Value);
             // worldPositionStays=true keeps the feet position computed above while the effect
             // follows the player from then on.
