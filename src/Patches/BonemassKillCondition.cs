@@ -53,24 +53,17 @@ namespace bossadd.Patches
         }
 
         /// <summary>The living minis split from that Bonemass, whoever owns them.</summary>
-        internal static List<Character> LivingMinis(ZDOID parentId)
+        internal static List<Character> LivingMinis(ZDOID parentId) => LivingMinis(c => ParentId(c) == parentId);
+
+        internal static List<Character> OwnedLivingMinis() => LivingMinis(c => c.IsOwner());
+
+        private static List<Character> LivingMinis(System.Predicate<Character> keep)
         {
             var minis = new List<Character>();
             foreach (Character c in Character.GetAllCharacters())
             {
                 if (c == null || c.IsDead() || !MiniBonemassVariants.IsMini(Utils.GetPrefabName(c.gameObject))) continue;
-                if (ParentId(c) == parentId) minis.Add(c);
-            }
-            return minis;
-        }
-
-        internal static List<Character> OwnedLivingMinis()
-        {
-            var minis = new List<Character>();
-            foreach (Character c in Character.GetAllCharacters())
-            {
-                if (c == null || c.IsDead() || !c.IsOwner()) continue;
-                if (MiniBonemassVariants.IsMini(Utils.GetPrefabName(c.gameObject))) minis.Add(c);
+                if (keep(c)) minis.Add(c);
             }
             return minis;
         }
