@@ -2,10 +2,10 @@
  * Reshapes a beam attack's projectile bursts into more, faster shots over about the same time,
  * then restores the original values, with no more bursts than were fired, when the sequence
  * ends. ConfigureBurstsForBeam saves the original burst count and interval in s_pending, keyed by
- * the Attack, and writes the new values; while that entry exists, IsBeamAttack is true. After each UpdateProjectile, a postfix fires
- * shots that frame delays left behind. Once the fired count reaches the target, it restores the
- * values and ends the steering session. A postfix on Stop does the same when the attack is cut
- * short.
+ * the Attack, and writes the new values; while that entry exists, IsBeamAttack is true. After
+ * each UpdateProjectile, a postfix fires shots that frame delays left behind. Once the fired
+ * count reaches the target, it restores the values and ends the steering session. A postfix on
+ * Stop does the same when the attack is cut short.
  */
 using System;
 using System.Collections.Generic;
