@@ -154,15 +154,23 @@ namespace BossAdd.Tests
         [Fact]
         public void BonemassCannotDieWhileItsMinisLiveAndDiesAfterThem()
         {
+            Set("Bonemass", "(Summon) Enabled", true);
+            Set("Bonemass", "(Summon) SpawnDelay", 1);
             Character boss = Split();
+            Host.Wait(1f);
             Hit(boss, 5000);
             Assert.False(boss.IsDead());
             Assert.Equal(1f, boss.GetHealth());
             Assert.True(Printed("미니 5마리 생존 — 본매스 사망 차단(체력 1)"));
+            Host.Wait(3f);
+            Assert.NotEmpty(Living("Skeleton"));
+            Assert.False(Printed("사망 → 소환 데이터 초기화"));
             foreach (string c in Colors) Hit(Mini(c), 5000);
             Assert.True(Printed("미니 전부 처치 — 본매스 처치 가능"));
             Hit(boss, 10);
             Assert.True(boss.IsDead());
+            Host.Wait(3f);
+            Assert.Empty(Living("Skeleton"));
         }
 
         [Fact]

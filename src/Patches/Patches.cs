@@ -20,8 +20,10 @@ namespace bossadd.Patches
     public static class BossDeathResetPatch
     {
         [HarmonyPostfix]
-        public static void Postfix(Character __instance)
+        public static void Postfix(Character __instance, bool __runOriginal)
         {
+            // A death that a prefix held (BossBlockPatch) is no death here.
+            if (!__runOriginal) return;
             string prefabName = Utils.GetPrefabName(__instance.gameObject);
             if (!BossSummonConfig.All.ContainsKey(prefabName)) return;
 
@@ -40,11 +42,11 @@ namespace bossadd.Patches
         private const float FallbackEffectDuration = 2f;
 
         [HarmonyPostfix]
-        public static void Postfix(Character __instance)
+        public static void Postfix(Character __instance, bool __runOriginal)
         {
             // Only the owner kills the minions, so the cleanup runs once rather than once per
-            // connected peer.
-            if (!__instance.IsOwner()) return;
+            // connected peer, and only at a death that no prefix held.
+            if (!__runOriginal || !__instance.IsOwner()) return;
             string prefabName = Utils.GetPrefabName(__instance.gameObject);
             if (!BossSummonConfig.All.ContainsKey(prefabName)) return;
 
