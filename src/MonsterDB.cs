@@ -38,14 +38,14 @@ namespace bossadd
             AccessTools.Field(typeof(Attack), "m_attackRange");
 
         // 변종 템플릿을 보관하는 비활성 홀더
-        private static GameObject s_templateHolder;
+        internal static GameObject s_templateHolder;
 
         /// <summary>
         /// Lazily creates one inactive holder that survives scene loads. Children of an inactive
         /// parent are inactive in the hierarchy, so their scripts do not wake even when their own
         /// activeSelf is true.
         /// </summary>
-        private static void EnsureTemplateHolder()
+        internal static void EnsureTemplateHolder()
         {
             // Unity's overloaded null check is also true for a destroyed holder, so a destroyed
             // holder is recreated.

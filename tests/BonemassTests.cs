@@ -148,6 +148,7 @@ namespace BossAdd.Tests
             Assert.Equal(5f, ooze.m_ttl);
             BlockedHitWith(Spawn("Bonemass", 0, 3), ooze.NameHash());
             Assert.True(Printed("[Bonemass:끈적임] 클린 블록으로 무효화된 상태이상 복원"));
+            Assert.True(Printed("+ vfx_tared_MiniBonemassOoze(Clone)"));
             Assert.True(Player.m_localPlayer.GetSEMan().HaveStatusEffect(ooze.NameHash()));
         }
 

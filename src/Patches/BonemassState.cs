@@ -125,12 +125,12 @@ namespace bossadd.Patches
 
                 // Names and Colors are indexed together by i, so both must hold at least five
                 // entries. Every particle system, inactive ones included, gets the variant RGB
-                // with alpha 0 as its start colour.
+                // with the faint alpha the template was given as its start colour.
                 Color c = MiniBonemassVariants.Colors[i];
                 foreach (var ps in mini.GetComponentsInChildren<ParticleSystem>(true))
                 {
                     var main = ps.main;
-                    main.startColor = new ParticleSystem.MinMaxGradient(new Color(c.r, c.g, c.b, 0f));
+                    main.startColor = new ParticleSystem.MinMaxGradient(new Color(c.r, c.g, c.b, main.startColor.color.a));
                 }
 
                 // 애니메이션 속도: ZSyncAnimation.SetSpeed()로 직접 설정

@@ -100,10 +100,13 @@ namespace bossadd.Patches
                 data.m_prefab.SetActive(wasActive);
                 clone.name = data.m_prefab.name + "_MiniBonemassOoze";
                 Object.DontDestroyOnLoad(clone);
-                clone.SetActive(false);
                 MonsterDB.ApplyTint(clone, s_tint);
-                // The entry now points at the tinted, inactive copy, not at the shared source
-                // prefab.
+                // Under the inactive template holder the copy is active itself but does not wake,
+                // so the effects instantiated from it start active.
+                MonsterDB.EnsureTemplateHolder();
+                clone.transform.SetParent(MonsterDB.s_templateHolder.transform, false);
+                clone.SetActive(true);
+                // The entry now points at the tinted copy, not at the shared source prefab.
                 data.m_prefab = clone;
             }
         }

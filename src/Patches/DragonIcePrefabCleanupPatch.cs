@@ -50,8 +50,9 @@ namespace bossadd.Patches
                 {
                     Plugin.Log.LogInfo("[Dragon:얼음파편] 번개 컴포넌트 제거: " + typeName);
                     // GetComponents returns an array, so destroying components during the loop
-                    // does not disturb the iteration; Unity removes them at the end of the frame.
-                    Object.Destroy(comp);
+                    // does not disturb the iteration. The prefab is a loaded asset, which Unity
+                    // destroys only immediately and with allowDestroyingAssets.
+                    Object.DestroyImmediate(comp, true);
                 }
             }
         }

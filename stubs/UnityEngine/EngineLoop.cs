@@ -93,6 +93,18 @@ namespace UnityEngine
         /// <summary>Raised when a game object's components wake for the first time.</summary>
         public static event Action<GameObject> Spawned;
 
+        private static readonly HashSet<Transform> s_assetRoots = new HashSet<Transform>();
+
+        /// <summary>Makes the hierarchy under the root stand for loaded assets, as the game's prefabs are.</summary>
+        public static void MarkAssets(GameObject root) => s_assetRoots.Add(root.transform);
+
+        internal static bool IsAsset(Object obj)
+        {
+            Transform t = (obj as GameObject ?? (obj as Component)?.gameObject)?.transform;
+            while (t != null && t.parent != null) t = t.parent;
+            return t != null && s_assetRoots.Contains(t);
+        }
+
         internal static IEnumerable<Object> AllObjects()
         {
             foreach (var go in s_objects.ToList())

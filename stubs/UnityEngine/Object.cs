@@ -49,11 +49,23 @@ namespace UnityEngine
         /// <summary>Destroys at the end of the frame in which <paramref name="t"/> seconds have passed.</summary>
         public static void Destroy(Object obj, float t = 0f)
         {
-            if (IsNull(obj)) return;
+            if (IsNull(obj) || RefusedAsset(obj)) return;
             EngineLoop.ScheduleDestroy(obj, Time.time + Math.Max(0f, t));
         }
 
-        public static void DestroyImmediate(Object obj) => DestroyNow(obj);
+        /// <summary>An asset is destroyed only by DestroyImmediate with allowDestroyingAssets.</summary>
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
+        {
+            if (!allowDestroyingAssets && RefusedAsset(obj)) return;
+            DestroyNow(obj);
+        }
+
+        private static bool RefusedAsset(Object obj)
+        {
+            if (!EngineLoop.IsAsset(obj)) return false;
+            Debug.LogError("Destroying assets is not permitted to avoid data loss: " + obj);
+            return true;
+        }
         public static void DontDestroyOnLoad(Object target) { }
 
         internal static void DestroyNow(Object obj)

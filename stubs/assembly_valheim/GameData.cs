@@ -63,6 +63,7 @@ public static class GameData
         Effect("fx_blobLava_explosion", new Color(1f, 0.3f, 0f), 1f, 0.5f, 2f);
         Effect("vfx_seeker_queen_breath", new Color(0.4f, 0.9f, 0.3f), 1.5f, 1f, 3f);
         Effect("vfx_blob_attack", new Color(0.3f, 0.6f, 0.2f), 0.5f, 0.5f, 2f);
+        tared.m_startEffects = Effects(Effect("vfx_tared", new Color(0.2f, 0.2f, 0.2f), 1f, 0.5f, 2f));
 
         // Projectiles.
         Projectile("troll_throw_projectile", 20f, Dmg(blunt: 40f), 0f);
@@ -137,6 +138,7 @@ public static class GameData
         Body(tree, new Color(0.3f, 0.5f, 0.2f), 1f, false);
         Register(tree);
 
+        EngineLoop.MarkAssets(holder);
         return s_db;
     }
 

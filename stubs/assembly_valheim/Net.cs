@@ -157,9 +157,10 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
+    public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZNet.GetUID()); }
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
-    /// <summary>A view destroyed through ZNetScene takes its ZDO along; one destroyed directly stays listed in the scene.</summary>
+    /// <summary>A view destroyed through ZNetScene takes its ZDO along (if it owns it); one destroyed directly stays listed in the scene.</summary>
     private void OnDestroy()
     {
         if (m_destroyRequested && m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
@@ -247,10 +248,11 @@ public class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
+    /// <summary>Only the owner removes the ZDO from the world; another peer drops its own copy alone.</summary>
     internal void RemoveInstance(ZDO zdo)
     {
         m_instances.Remove(zdo);
-        ZDOMan.instance?.DestroyZDO(zdo);
+        if (zdo.IsOwner()) ZDOMan.instance?.DestroyZDO(zdo);
     }
 }
 
