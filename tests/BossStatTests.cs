@@ -17,9 +17,10 @@ namespace BossAdd.Tests
             Assert.Equal(10000f, boss.GetMaxHealth());
             Assert.Equal(10000f, boss.GetHealth());
             Hit(boss, 5000);
+            // The second level adds the scaled prefab health once more, and half health stays half.
             boss.SetLevel(2);
-            Assert.Equal(10000f, boss.GetMaxHealth());
-            Assert.Equal(5000f, boss.GetHealth());
+            Assert.Equal(20000f, boss.GetMaxHealth());
+            Assert.Equal(10000f, boss.GetHealth());
         }
 
         [Fact]

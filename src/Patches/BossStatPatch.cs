@@ -121,8 +121,8 @@ namespace bossadd.Patches
         }
 
         /// <summary>
-        /// Sets the new maximum health to the prefab base times the multiplier while keeping the
-        /// same fraction of health, and is called from both Awake and SetLevel.
+        /// Sets the new maximum health to the prefab base times the multiplier and the level while
+        /// keeping the same fraction of health, and is called from both Awake and SetLevel.
         /// </summary>
         internal static void ApplyHealthMultiplier(
             Character character, string prefab, BossStatEntry entry, string trigger)
@@ -148,8 +148,9 @@ namespace bossadd.Patches
             }
 
             // Example: prefab health 5000 with multiplier 2 gives 10000, and with the boss at 2500
-            // of 5000 the ratio is 0.5 and the new health is 5000.
-            float newMax     = orig * healthMult;
+            // of 5000 the ratio is 0.5 and the new health is 5000. Each level above the first
+            // adds the scaled prefab health once more, as the game's own level bonus does.
+            float newMax     = orig * healthMult * character.GetLevel();
             // A maximum of 0 or less is treated as full health so that the division cannot produce
             // an invalid ratio.
             float healthRatio = currentMax > 0f ? currentHealth / currentMax : 1f;
