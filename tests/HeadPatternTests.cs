@@ -85,6 +85,7 @@ namespace BossAdd.Tests
         [Fact]
         public void EnervateEffectPlaysUntilItsSyncedEnd()
         {
+            NewNetworkSession();
             StartPattern();
             Kill(Wrong);
             Run("wait 3.5");

@@ -95,6 +95,7 @@ namespace BossAdd.Tests
         {
             Set("Moder", "(Dragon Shockwave) Enabled", true);
             Set("Moder", "(Dragon Shockwave) TakeoffEnabled", false);
+            NewNetworkSession();
             FlyingDragon(12);
             Assert.False(Printed("+ ExpandingRingVFX"));
             Run("fly Dragon off", "wait 4");

@@ -43,6 +43,7 @@ namespace BossAdd.Tests
         protected WorldTest(GameWorldFixture fixture) { _ = fixture.World; Clear(); }
 
         private int _mark;
+        private ZRoutedRpc _firstSession;
         private readonly List<(ConfigEntryBase entry, string value)> _changed = new List<(ConfigEntryBase, string)>();
 
         /// <summary>Changes a setting for this test only.</summary>
@@ -53,8 +54,16 @@ namespace BossAdd.Tests
             entry.SetSerializedValue(Convert.ToString(value, CultureInfo.InvariantCulture));
         }
 
+        /// <summary>Joining another world brings a new routed RPC instance; the test's end goes back to the first.</summary>
+        protected void NewNetworkSession()
+        {
+            _firstSession ??= ZRoutedRpc.instance;
+            ZRoutedRpc.instance = new ZRoutedRpc();
+        }
+
         public void Dispose()
         {
+            if (_firstSession != null) ZRoutedRpc.instance = _firstSession;
             for (int i = _changed.Count - 1; i >= 0; i--) _changed[i].entry.SetSerializedValue(_changed[i].value);
             Clear();
         }

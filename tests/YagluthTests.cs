@@ -65,6 +65,7 @@ namespace BossAdd.Tests
             var curse = ObjectDB.instance.GetStatusEffect("YagluthCurse".GetStableHashCode());
             Assert.Equal(8f, curse.m_ttl);
             Assert.Equal("$bossadd_yagluth_curse_name", curse.m_name);
+            NewNetworkSession();
             Spawn("GoblinKing", 0, 20);
             Run("attack GoblinKing nova", "wait 2.5");
             Assert.True(Printed("+ ExpandingRingVFX at (0.0, 0.0, 20.0)"));

@@ -115,19 +115,20 @@ namespace bossadd.Patches
     internal static class ModerDragonStrikeRing
     {
         private const string Rpc = "BossAdd_ModerStrikeRing";
-        private static bool s_registered;
+        /// <summary>The routed RPC instance the handler is on; a new network session brings a new one.</summary>
+        private static ZRoutedRpc s_registeredOn;
 
         public static void RegisterRpc()
         {
-            // Registration happens only once. While ZRoutedRpc.instance is null it is skipped, and
-            // PlayGlobal or the Awake patches retry later.
-            if (s_registered) return;
+            // Registration happens once per routed RPC instance. While ZRoutedRpc.instance is null
+            // it is skipped, and PlayGlobal or the Awake patches retry later.
+            if (s_registeredOn == ZRoutedRpc.instance) return;
             if (ZRoutedRpc.instance == null) return;
             ZRoutedRpc.instance.Register<Vector3, float, float>(Rpc, (_, pos, radius, duration) =>
             {
                 ExpandingRingVFX.Create(pos, radius, RingColor, duration, 0f);
             });
-            s_registered = true;
+            s_registeredOn = ZRoutedRpc.instance;
         }
 
         public static void PlayGlobal(Vector3 pos, float radius, float duration)
@@ -135,8 +136,8 @@ namespace bossadd.Patches
             if (ZRoutedRpc.instance == null) return;
             // Lazy registration covers a broadcast that arrives before either Awake patch managed
             // to register.
-            if (!s_registered) RegisterRpc();
-            if (!s_registered) return;
+            if (s_registeredOn != ZRoutedRpc.instance) RegisterRpc();
+            if (s_registeredOn != ZRoutedRpc.instance) return;
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, pos, radius, duration);
         }
 
@@ -145,7 +146,8 @@ namespace bossadd.Patches
 
     /// <summary>
     /// Both Awake patches attempt registration, so whichever network object appears first with a
-    /// routed RPC instance succeeds. The s_registered guard turns later calls into no-ops.
+    /// routed RPC instance succeeds. The s_registeredOn guard turns later calls on that instance into
+    /// no-ops.
     /// </summary>
     [HarmonyPatch(typeof(ZNet), "Awake")]
     internal static class ModerDragonStrikeRing_ZNetPatch

@@ -1,7 +1,7 @@
 /*
  * Syncs the ring visual through a routed RPC. PlayGlobal sends the center, max radius, duration
  * and start radius, and every receiver draws an ExpandingRingVFX in a fixed red. Registration
- * needs ZRoutedRpc.instance and runs only once. It is attempted from ZNet.Awake, from
+ * needs ZRoutedRpc.instance and runs once per instance. It is attempted from ZNet.Awake, from
  * ZNetScene.Awake and lazily from PlayGlobal.
  */
 using HarmonyLib;
@@ -13,11 +13,12 @@ namespace bossadd.Patches
     {
         private const string Rpc = "BossAdd_YagluthCurseRing";
         private static readonly Color RingColor = new Color(0.85f, 0.05f, 0.05f, 1f);
-        private static bool s_registered;
+        /// <summary>The routed RPC instance the handler is on; a new network session brings a new one.</summary>
+        private static ZRoutedRpc s_registeredOn;
 
         public static void RegisterRpc()
         {
-            if (s_registered) return;
+            if (s_registeredOn == ZRoutedRpc.instance) return;
             if (ZRoutedRpc.instance == null) return;
 
             // The handler's parameter order must match the argument order passed in PlayGlobal.
@@ -26,14 +27,14 @@ namespace bossadd.Patches
                 {
                     ExpandingRingVFX.Create(pos, radius, RingColor, duration, startRadius);
                 });
-            s_registered = true;
+            s_registeredOn = ZRoutedRpc.instance;
         }
 
         public static void PlayGlobal(Vector3 pos, float radius, float duration, float startRadius)
         {
             if (ZRoutedRpc.instance == null) return;
-            if (!s_registered) RegisterRpc();
-            if (!s_registered) return;
+            if (s_registeredOn != ZRoutedRpc.instance) RegisterRpc();
+            if (s_registeredOn != ZRoutedRpc.instance) return;
 
             // Target 0L routes the RPC to everybody, including the sender, so the owner sees the
             // ring too.

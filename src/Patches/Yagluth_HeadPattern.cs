@@ -249,21 +249,22 @@ namespace bossadd.Patches
     }
 
     /// <summary>
-    /// Wires the VFX sync through a single routed RPC. The s_registered flag keeps registration to
-    /// one call while allowing retries until ZRoutedRpc.instance exists.
+    /// Wires the VFX sync through a single routed RPC. s_registeredOn keeps registration to one
+    /// call per routed RPC instance while allowing retries until ZRoutedRpc.instance exists.
     /// </summary>
     internal static class YagluthEnervateVfxSync
     {
         private const string Rpc = "BossAdd_YagluthEnervateVfx";
-        private static bool s_registered;
+        /// <summary>The routed RPC instance the handler is on; a new network session brings a new one.</summary>
+        private static ZRoutedRpc s_registeredOn;
 
         public static void RegisterRpc()
         {
-            if (s_registered || ZRoutedRpc.instance == null)
+            if (s_registeredOn == ZRoutedRpc.instance || ZRoutedRpc.instance == null)
                 return;
             ZRoutedRpc.instance.Register<ZDOID, float>(Rpc,
                 (_, playerId, endNetTime) => YagluthEnervateVfxHandler.OnSync(playerId, endNetTime));
-            s_registered = true;
+            s_registeredOn = ZRoutedRpc.instance;
         }
 
         /// <summary>
@@ -274,9 +275,9 @@ namespace bossadd.Patches
         {
             if (ZRoutedRpc.instance == null)
                 return;
-            if (!s_registered)
+            if (s_registeredOn != ZRoutedRpc.instance)
                 RegisterRpc();
-            if (!s_registered)
+            if (s_registeredOn != ZRoutedRpc.instance)
                 return;
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc, playerId, endNetTime);
         }
@@ -284,7 +285,7 @@ namespace bossadd.Patches
 
     /// <summary>
     /// Both the ZNet and the ZNetScene Awake call RegisterRpc, and whichever finds ZRoutedRpc first
-    /// registers it. The flag makes the later call do nothing.
+    /// registers it. The guard makes the later call on the same instance do nothing.
     /// </summary>
     [HarmonyPatch(typeof(ZNet), "Awake")]
     internal static class YagluthEnervateVfxSync_ZNetPatch
