@@ -27,6 +27,12 @@ namespace BossAdd.Tests
             Assert.InRange(Vector3.Distance(brute.transform.position, new Vector3(0f, 0f, 10f)), 1f, 3.01f);
             Assert.Equal(2f, brute.transform.localScale.x, 3);
             Assert.Equal(1, brute.GetLevel());
+
+            // Another peer owns the queen: that peer summons, this one only sees the breath.
+            Living("SeekerQueen").Single().GetComponent<ZNetView>().GetZDO().SetOwner(2);
+            Run("wait 3", "attack SeekerQueen attack_breath", "wait 0.6");
+            Assert.Equal(2, Count(Lines, "EffectList 'vfx_seeker_queen_breath'"));
+            Assert.Single(Living("SeekerBrute"));
         }
 
         [Fact]
@@ -68,6 +74,10 @@ namespace BossAdd.Tests
             Assert.Equal(2, Living("Seeker").Count);
             Run("wait 0.6");
             Assert.Equal(4, Living("Seeker").Count);
+            // Only the peer that owns the queen keeps the timer.
+            Living("SeekerQueen").Single().GetComponent<ZNetView>().GetZDO().SetOwner(2);
+            Run("wait 5.1");
+            Assert.Equal(4, Living("Seeker").Count);
         }
 
         [Fact]
@@ -77,9 +87,13 @@ namespace BossAdd.Tests
             Set("The Queen", "(Poison Field) MoveInterval", 5);
             Set("The Queen", "(Poison Field) MaxZones", 2);
             Set("The Queen", "(Summon) Enabled", false);
+            Character other = Spawn("Player", 2, 0);
             Character queen = Spawn("SeekerQueen", 0, 10);
             queen.m_walkSpeed = 10f;
             Run("move SeekerQueen 0 -10", "wait 2.5");
+            // Another player's own client deals that player's ticks.
+            Assert.Equal(300f, other.GetHealth());
+            Assert.False(other.GetSEMan().HaveStatusEffect("Poison".GetStableHashCode()));
             Assert.Equal(3, Count(Lines, "[더 퀸:독 장판] 독 장판 생성"));
             Assert.Equal(2, Count(Lines, "(현재 2개)"));
             Assert.True(Player.m_localPlayer.GetSEMan().HaveStatusEffect("Poison".GetStableHashCode()));

@@ -16,7 +16,11 @@ namespace BossAdd.Tests
         {
             Run("set Eikthyr \"(Summon) TimerInterval\" 1", "spawn Eikthyr 0 10", "wait 4.5");
             Assert.True(Trolls > 0);
+            // A summon that another client spawned goes from the world too, not only here.
+            ZDO other = Character.GetAllCharacters().First(c => c.name.StartsWith("Troll")).GetComponent<ZNetView>().GetZDO();
+            other.SetOwner(2);
             Run("die", "wait 0.1");
+            Assert.False(other.IsValid());
             Assert.True(Blocked);
             int trolls = Trolls;
             Run("wait 3");

@@ -101,11 +101,11 @@ namespace BossAdd.Tests
         protected static List<Character> Living(string prefab) =>
             Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == prefab).ToList();
 
-        /// <summary>Removes every creature but the player and gives the player back full health.</summary>
+        /// <summary>Removes every creature but the local player and gives the player back full health.</summary>
         protected void Clear()
         {
             foreach (Character c in Character.GetAllCharacters().ToList())
-                if (c != null && !c.IsPlayer()) ZNetScene.instance.Destroy(c.gameObject);
+                if (c != null && c != Player.m_localPlayer) ZNetScene.instance.Destroy(c.gameObject);
             foreach (Projectile p in UnityEngine.Object.FindObjectsOfType<Projectile>()) ZNetScene.instance.Destroy(p.gameObject);
             Host.Wait(0.05f);
             if (Player.m_localPlayer == null || Player.m_localPlayer.IsDead()) Game.instance.RequestRespawn(Vector3.zero);

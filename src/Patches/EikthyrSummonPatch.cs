@@ -259,6 +259,9 @@ namespace bossadd.Patches
                 // removed, wherever it is and whoever spawned it.
                 if (name != prefab && name != specialPrefab) continue;
 
+                // Only the owner removes the networked record, so a summon another client spawned
+                // is claimed first; otherwise only the local copy would go and it would come back.
+                c.GetComponent<ZNetView>()?.ClaimOwnership();
                 ZNetScene.instance.Destroy(c.gameObject);
                 c.gameObject.SetActive(false);
                 count++;

@@ -1,7 +1,8 @@
 /*
  * Summons creatures at the Seeker Queen's breath by watching every EffectList.Create call. If the
  * feature is on and a living SeekerQueen exists, each effect prefab name in the list is compared
- * with the configured trigger name, and the first match calls TrySummon with Create's basePos.
+ * with the configured trigger name, and the first match calls TrySummon with Create's basePos on
+ * the peer that owns a living queen.
  * TrySummon rolls the chance, plays an optional effect, then spawns the configured prefab in a
  * ring around that point, with optional scaling, a clamped level and no drops. Debug scan mode
  * logs every effect name seen while the queen is alive, which is how trigger names can be found.
@@ -46,7 +47,9 @@ namespace bossadd.Patches
 
                 if (hasTrigger && prefabName == vfxTrigger)
                 {
-                    TrySummon(basePos);
+                    // Every peer sees the breath, but only the one that owns the queen summons, so
+                    // each breath brings one set for everybody.
+                    if (IsQueenAlive(ownedOnly: true)) TrySummon(basePos);
                     // Returning after the first match caps summoning at one per Create call, even
                     // if the trigger prefab appears in several entries.
                     return;
@@ -115,11 +118,11 @@ namespace bossadd.Patches
                 prefabName, count, pos, chance));
         }
 
-        private static bool IsQueenAlive()
+        private static bool IsQueenAlive(bool ownedOnly = false)
         {
             foreach (Character c in Character.GetAllCharacters())
             {
-                if (c == null || c.IsDead()) continue;
+                if (c == null || c.IsDead() || (ownedOnly && !c.IsOwner())) continue;
                 if (Utils.GetPrefabName(c.gameObject) == "SeekerQueen") return true;
             }
             return false;

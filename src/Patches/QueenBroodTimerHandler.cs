@@ -1,7 +1,7 @@
 /*
  * Summons brood around a living Seeker Queen at a fixed interval, from a Tick meant to run every
- * frame. Once the interval has passed, it finds the first living SeekerQueen, requires her to be
- * within 100 units of the local player, then calls DoSummon with the timer settings and no
+ * frame. Once the interval has passed, it finds the first living SeekerQueen, requires this peer
+ * to own her and her to be within 100 units of the local player, then calls DoSummon with the timer settings and no
  * message.
  */
 using UnityEngine;
@@ -35,7 +35,8 @@ namespace bossadd.Patches
                 return;
 
             Character queen = FindQueen();
-            if (queen == null || queen.IsDead())
+            // Only the peer that owns the queen summons, so nearby clients do not each add a ring.
+            if (queen == null || queen.IsDead() || !queen.IsOwner())
                 return;
             if (Player.m_localPlayer == null)
                 return;

@@ -79,11 +79,11 @@ namespace bossadd.Patches
                 if (now < zone.lastTickTime + tickInt) continue;
                 zone.lastTickTime = now;
 
-                // Every living player in range is hit, not only the local one, and each gets a new
-                // HitData.
+                // Each client hits only its own player, so a player in a zone takes one tick
+                // whatever the number of clients running this.
                 foreach (Player player in Player.GetAllPlayers())
                 {
-                    if (player == null || player.IsDead()) continue;
+                    if (player == null || player.IsDead() || player != Player.m_localPlayer) continue;
                     if (Vector3.Distance(zone.position, player.transform.position) > radius) continue;
 
                     HitData hit = new HitData();
