@@ -466,6 +466,9 @@ namespace bossadd
         /// <summary>씬 언로드 시 호출</summary>
         public static void ClearCache()
         {
+            // The Destroyable entries are this manager's own persistent clones, not game prefabs.
+            foreach (string name in _safeToDestroy)
+                if (_cache.TryGetValue(name, out GameObject clone)) Object.Destroy(clone);
             _cache.Clear();
             _safeToDestroy.Clear();
             _initialized = false;

@@ -93,6 +93,9 @@ namespace bossadd
 
             if (_elapsed >= _duration)
             {
+                // The two materials made at runtime would outlive the object.
+                Destroy(_glow.sharedMaterial);
+                Destroy(_core.sharedMaterial);
                 Destroy(gameObject);
             }
         }
