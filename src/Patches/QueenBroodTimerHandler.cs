@@ -1,8 +1,8 @@
 /*
  * Summons brood around a living Seeker Queen at a fixed interval, from a Tick meant to run every
  * frame. Once the interval has passed, it finds the first living SeekerQueen, requires this peer
- * to own her and her to be within 100 units of the local player, then calls DoSummon with the timer settings and no
- * message.
+ * to own her and her to be within 100 units of the local player, then calls DoSummon with the
+ * timer settings and no message.
  */
 using UnityEngine;
 
