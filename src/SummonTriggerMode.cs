@@ -5,8 +5,8 @@ namespace bossadd
 {
     public enum SummonTriggerMode
     {
-        Health, // (d) 체력 기반
+        Health, // 체력 기반
         Timer,
-        Both // (f) 둘 다
+        Both // 둘 다
     }
 }
