@@ -187,7 +187,7 @@ namespace bossadd
             // With no local player, for example in menus or while loading, the stored state is
             // kept unchanged.
             if (Player.m_localPlayer == null) return;
-            var player = (Character)Player.m_localPlayer;
+            var player = Player.m_localPlayer;
             if (player.IsDead())
             {
                 if (!_playerWasDead)

@@ -85,7 +85,6 @@ namespace bossadd.Patches
             }
             // A count of zero or less places nothing, but the summary line is still logged.
             int count = BonemassConfig.BonusSpawnCount.Value;
-            Vector3 center = hitPos;
             for (int i = 0; i < count; i++)
             {
                 // Each minion gets its own random bearing and a radius of 2–5 m, so they scatter
@@ -93,7 +92,7 @@ namespace bossadd.Patches
                 float angleRad = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
                 float dist = UnityEngine.Random.Range(2f, 5f); // 2~5m
                 Vector3 offset = new Vector3(Mathf.Sin(angleRad) * dist, 0.5f, Mathf.Cos(angleRad) * dist);
-                Vector3 spawnPos = center + offset;
+                Vector3 spawnPos = hitPos + offset;
 
                 if (ZoneSystem.instance != null)
                 {

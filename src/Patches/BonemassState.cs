@@ -219,7 +219,7 @@ namespace bossadd.Patches
             ZDO zdo = miniView.GetZDO();
             bool zdoValid = zdo != null && zdo.IsValid();
             // An owner of −1 in the log means the ZDO was missing or invalid, not a real owner ID.
-            long owner = zdoValid ? zdo.GetOwner() : (long)-1;
+            long owner = zdoValid ? zdo.GetOwner() : -1;
             Plugin.Log.LogInfo($"[Bonemass:분열:진단] {miniName} → ZNetView 유효, ZDO valid={zdoValid}, " +
                 $"owner={owner}, 로컬 UID={localUid}, IsOwner={miniView.IsOwner()}");
         }

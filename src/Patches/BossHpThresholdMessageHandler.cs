@@ -44,13 +44,8 @@ namespace bossadd.Patches
             if (Time.time < s_nextTick) return;
             s_nextTick = Time.time + TickInterval;
 
-            foreach (var entry in s_entries)
+            foreach (var (prefab, zdoKey, thresh, msg) in s_entries)
             {
-                string prefab     = entry.Item1;
-                string zdoKey     = entry.Item2;
-                Func<float> thresh = entry.Item3;
-                Func<string> msg  = entry.Item4;
-
                 float threshold = thresh();
                 // 100% 이상이면 이 보스 항목 건너뜀
                 if (threshold >= 100f) continue;

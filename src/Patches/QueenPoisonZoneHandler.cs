@@ -60,7 +60,7 @@ namespace bossadd.Patches
             float dmgPerTick = QueenConfig.PoisonDamagePerTick.Value;
             float tickInt  = QueenConfig.PoisonTickInterval.Value;
 
-            Character queenForDmg = FindQueen();
+            Character queen = FindQueen();
 
             // The loop runs backward so RemoveAt does not skip the next zone.
             for (int i = s_zones.Count - 1; i >= 0; i--)
@@ -90,15 +90,14 @@ namespace bossadd.Patches
                     hit.m_damage.m_poison = dmgPerTick;
                     hit.m_point           = player.transform.position;
                     hit.m_dir             = Vector3.up;
-                    // queenForDmg may be null when no living queen is found; zones keep ticking
+                    // queen may be null when no living queen is found; zones keep ticking
                     // either way.
-                    hit.SetAttacker(queenForDmg);
+                    hit.SetAttacker(queen);
                     player.Damage(hit);
                 }
             }
 
             // 이동 감지 → 새 장판 생성
-            Character queen = queenForDmg;
             // Without a queen no new zones appear, but existing ones keep dealing damage until
             // they expire, and the baseline is reset.
             if (queen == null) { s_initialized = false; return; }

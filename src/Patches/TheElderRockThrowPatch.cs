@@ -380,7 +380,6 @@ namespace bossadd.Patches
             // once even if OnHit fires again.
             TheElderRockThrowHandler.s_thrownProjectiles.Remove(instId);
 
-            Vector3 center  = hitPoint;
             float   radius  = TheElderConfig.RockThrowSplashRadius.Value;
             float   damage  = TheElderConfig.RockThrowSplashDamage.Value;
             int     hitCount = 0;
@@ -390,7 +389,7 @@ namespace bossadd.Patches
                 if (p == null || p.IsDead()) continue;
                 // Range is the straight-line distance to the player's feet position. Each player
                 // in range gets their own knock-back direction away from the impact point.
-                if (Vector3.Distance(center, p.transform.position) > radius) continue;
+                if (Vector3.Distance(hitPoint, p.transform.position) > radius) continue;
 
                 HitData hit = new HitData();
                 hit.m_damage.m_blunt = damage;
@@ -398,8 +397,8 @@ namespace bossadd.Patches
                 hit.m_blockable   = true;
                 hit.m_pushForce   = TheElderConfig.RockThrowSplashPushForce.Value;
                 hit.m_hitType     = HitData.HitType.EnemyHit;
-                hit.m_point       = center;
-                hit.m_dir         = (p.transform.position - center).normalized;
+                hit.m_point       = hitPoint;
+                hit.m_dir         = (p.transform.position - hitPoint).normalized;
                 hit.SetAttacker(elder);
                 p.Damage(hit);
                 hitCount++;
@@ -408,7 +407,7 @@ namespace bossadd.Patches
             // 스플래시 VFX 재생 — 빈 문자열이면 생략
             string vfx = TheElderConfig.RockThrowSplashVFX.Value;
             if (!string.IsNullOrEmpty(vfx))
-                BossVFXManager.PlayAndDestroy(vfx, center, 5f);
+                BossVFXManager.PlayAndDestroy(vfx, hitPoint, 5f);
 
             if (hitCount > 0)
                 Plugin.Log.LogInfo(

@@ -71,8 +71,8 @@ namespace bossadd.Patches
 
             s_nameHashField?.SetValue(clone, 0); // 캐시된 해시 리셋, NameHash()가 m_name으로부터 재계산하도록
 
-            clone.m_name = "$" + YagluthCurseStatusEffectSetup.NameLocKey;
-            clone.m_tooltip = "$" + YagluthCurseStatusEffectSetup.TooltipLocKey;
+            clone.m_name = "$" + NameLocKey;
+            clone.m_tooltip = "$" + TooltipLocKey;
             // Duration is read only when the clone is built; later passes reuse Instance and don't
             // update it.
             clone.m_ttl = YagluthConfig.CurseDuration.Value;
@@ -82,7 +82,7 @@ namespace bossadd.Patches
                 $"[GoblinKing:탈력] vanilla 원본 메시지 확인 — start='{clone.m_startMessage}', " +
                 $"stop='{clone.m_stopMessage}', repeat='{clone.m_repeatMessage}'(interval={clone.m_repeatInterval}s) " +
                 "— start는 탈력 전용 문구로 교체, stop/repeat는 비움.");
-            clone.m_startMessage = "$" + YagluthCurseStatusEffectSetup.StartMessageLocKey;
+            clone.m_startMessage = "$" + StartMessageLocKey;
             clone.m_stopMessage = "";
             clone.m_repeatMessage = "";
 
@@ -97,7 +97,7 @@ namespace bossadd.Patches
                 $"[GoblinKing:탈력] vanilla 중량초과 복제 → 로컬라이즈드 이름/설명/메시지 등록 완료 " +
                 $"(hash={clone.NameHash()}, ttl={clone.m_ttl}s, " +
                 $"icon={(clone.m_icon != null ? clone.m_icon.name : "없음")}(틴트 전 원본, ZNetScene.Awake에서 적용 예정), " +
-                $"원본타입={((Object)vanillaEncumbered).GetType().Name})");
+                $"원본타입={vanillaEncumbered.GetType().Name})");
         }
     }
 }

@@ -231,7 +231,7 @@ namespace bossadd.Patches
             try
             {
                 // An exception is treated like a false result and logged only once.
-                result = s_doAttackDelegate((MonsterAI)humanoid.GetComponent<MonsterAI>(), target, false);
+                result = s_doAttackDelegate(humanoid.GetComponent<MonsterAI>(), target, false);
             }
             catch (Exception ex)
             {

@@ -513,9 +513,7 @@ namespace bossadd.Patches
                 groundY = solidY;
             }
             Vector3 finalPos = new Vector3(desired.x, groundY + 2f, desired.z);
-            Rigidbody rb;
-            bool _;
-            MoveHeadRigidbody(head, finalPos, out _, out rb);
+            MoveHeadRigidbody(head, finalPos, out _, out _);
         }
 
         /// <summary>
@@ -590,11 +588,8 @@ namespace bossadd.Patches
                         // Each head moves half of the shortfall in opposite directions. For
                         // example, d=3 gives a push of 0.5 each, which leaves the pair 4 apart.
                         Vector3 push = delta.normalized * ((gap - d) * 0.5f);
-                        bool _;
-                        Rigidbody rbA;
-                        MoveHeadRigidbody(a, a.transform.position - push, out _, out rbA);
-                        Rigidbody rbB;
-                        MoveHeadRigidbody(b, b.transform.position + push, out _, out rbB);
+                        MoveHeadRigidbody(a, a.transform.position - push, out _, out _);
+                        MoveHeadRigidbody(b, b.transform.position + push, out _, out _);
                     }
                 }
             }
