@@ -28,7 +28,7 @@ namespace bossadd
             AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
 
         // 5종 변종 프리팹 캐시 (인덱스 → GameObject)
-        private static readonly GameObject[] s_variants = new GameObject[5];
+        private static readonly GameObject[] s_variants = new GameObject[MiniBonemassVariants.Count];
 
         // 꿀꺽뼈 공격 아이템 접근성 점검용 일회성 로그 플래그
         private static bool s_itemsLogged = false;
@@ -61,8 +61,8 @@ namespace bossadd
 
         /// <summary>
         /// If the reflected field is missing or holds a different type, the as-cast yields null and
-        /// no variant is registered. The loop count of 5 must match s_variants and the entries in
-        /// MiniBonemassVariants.Names and Colors.
+        /// no variant is registered. The loop runs over MiniBonemassVariants.Count, the size of
+        /// s_variants and of MiniBonemassVariants.Names and Colors.
         /// </summary>
         [HarmonyPostfix]
         public static void Postfix(ZNetScene __instance)
@@ -77,7 +77,7 @@ namespace bossadd
                 return;
             }
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < MiniBonemassVariants.Count; i++)
             {
                 RegisterVariant(__instance, namedPrefabs, i);
             }

@@ -16,7 +16,7 @@ namespace bossadd.Patches
     public static class BonemassSplitState
     {
         private const string K_SplitFired = "bossadd_bm_split_fired";
-        private const string K_ParentZdoid = "bossadd_bm_parent_zdoid";
+        internal const string K_ParentZdoid = "bossadd_bm_parent_zdoid";
 
         /// <summary>Bosses with no ZDO fall back to their instance ID for this session.</summary>
         private static readonly HashSet<int> s_firedWithoutZdo = new HashSet<int>();

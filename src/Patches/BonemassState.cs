@@ -41,9 +41,9 @@ namespace bossadd.Patches
             // The mark is set before the coroutine starts, so it is already in place when later
             // damage calls reach the HasTriggered check.
             BonemassSplitState.SetTriggered(__instance);
-            // The count of five must match the loop count in SpawnAllVariants, because every
-            // failed spawn there subtracts one again.
-            MiniBonemassKillTracker.OnSplitFired(__instance, 5);
+            // SpawnAllVariants places the same number of minis, and every failed spawn there
+            // subtracts one again.
+            MiniBonemassKillTracker.OnSplitFired(__instance, MiniBonemassVariants.Count);
             ZNetView bossView = __instance.GetComponent<ZNetView>();
             if (bossView != null && bossView.IsValid())
             {
@@ -74,7 +74,7 @@ namespace bossadd.Patches
             Vector3 centerPos = boss.transform.position;
 
             // 72° 간격으로 5방향 원형 배치 (반경 5m)
-            int count = 5;
+            int count = MiniBonemassVariants.Count;
             for (int i = 0; i < count; i++)
             {
                 if (boss == null || boss.IsDead()) yield break; // 소환 도중 본매스가 죽을 수 있어 매 반복 확인
@@ -120,7 +120,7 @@ namespace bossadd.Patches
                 ZDO miniZdo = miniViewForBm?.GetZDO();
                 if (miniZdo != null)
                 {
-                    miniZdo.Set("bossadd_bm_parent_zdoid", boss.GetZDOID());
+                    miniZdo.Set(BonemassSplitState.K_ParentZdoid, boss.GetZDOID());
                 }
 
                 // Names and Colors are indexed together by i, so both must hold at least five
@@ -168,7 +168,7 @@ namespace bossadd.Patches
                 // 즉시 타겟 설정 — AI 첫 번째 Tick 전부터 쫓아오게 함
                 SetMiniTarget(mini, spawnPos);
 
-                Plugin.Log.LogInfo($"[Bonemass:분열] {prefabName} 소환 ({i + 1}/5)");
+                Plugin.Log.LogInfo($"[Bonemass:분열] {prefabName} 소환 ({i + 1}/{count})");
 
                 // The 0.1 s wait separates spawns, so all five are placed about 0.4 s after the
                 // first one.

@@ -379,7 +379,7 @@ namespace bossadd.Patches
             foreach (KeyValuePair<ZDOID, List<Character>> entry in headsByBoss)
             {
                 List<Character> group = entry.Value;
-                bool tooMany = group.Count > 4;
+                bool tooMany = group.Count > YagluthHeadPatternHandler.HeadCount;
                 bool duplicateColor = false;
                 var seenColors = new HashSet<int>();
                 foreach (Character head in group)
@@ -491,7 +491,7 @@ namespace bossadd.Patches
             float distToTarget = Vector3.Distance(head.transform.position, target.transform.position);
             Vector3 desired = head.transform.position;
 
-            if (distToTarget > 20f)
+            if (distToTarget > YagluthHeadFixedValues.EngageRange)
             {
                 Vector3 toward = target.transform.position - head.transform.position;
                 toward.y = 0f;
@@ -500,7 +500,7 @@ namespace bossadd.Patches
                 if (toward.sqrMagnitude > 0.01f)
                 {
                     toward.Normalize();
-                    float step = 4.5f * Time.deltaTime;
+                    float step = YagluthHeadFixedValues.ApproachSpeed * Time.deltaTime;
                     Vector3 next = toward * step;
                     desired = new Vector3(desired.x + next.x, desired.y, desired.z + next.z);
                 }
@@ -512,7 +512,7 @@ namespace bossadd.Patches
             {
                 groundY = solidY;
             }
-            Vector3 finalPos = new Vector3(desired.x, groundY + 2f, desired.z);
+            Vector3 finalPos = new Vector3(desired.x, groundY + YagluthHeadFixedValues.HoverHeight, desired.z);
             MoveHeadRigidbody(head, finalPos, out _, out _);
         }
 
@@ -544,7 +544,7 @@ namespace bossadd.Patches
         /// </summary>
         private static void ApplySeparationForAllBosses()
         {
-            float gap = 4f;
+            float gap = YagluthHeadFixedValues.MinSeparation;
             if (gap <= 0f)
             {
                 return;
@@ -624,7 +624,7 @@ namespace bossadd.Patches
                 return;
             }
 
-            if (Vector3.Distance(head.transform.position, target.transform.position) > 20f)
+            if (Vector3.Distance(head.transform.position, target.transform.position) > YagluthHeadFixedValues.BeamMaxRange)
             {
                 return;
             }
@@ -715,8 +715,8 @@ namespace bossadd.Patches
             hit.m_damage.m_blunt = YagluthConfig.BeamDamageBlunt.Value * YagluthConfig.HeadBeamDamageMultiplier.Value;
             hit.m_blockable = true;
             hit.m_dodgeable = true;
-            hit.m_staggerMultiplier = 0.15f;
-            hit.m_pushForce = 15f;
+            hit.m_staggerMultiplier = YagluthHeadFixedValues.BeamStaggerMult;
+            hit.m_pushForce = YagluthHeadFixedValues.BeamPushForce;
             // Reuses the status-effect hash as a tag for the block bypass.
             hit.m_statusEffectHash = FireMarkerHash;
             hit.m_hitType = HitData.HitType.EnemyHit;
@@ -1036,7 +1036,7 @@ namespace bossadd.Patches
             YagluthHeadState.BumpWrongMsgSeq(boss);
 
             Vector3 center = head != null ? head.transform.position : boss.transform.position;
-            float radius = 100f;
+            float radius = YagluthHeadFixedValues.WrongPenaltyRadius;
             int affected = 0;
             foreach (Player player in Player.GetAllPlayers())
             {

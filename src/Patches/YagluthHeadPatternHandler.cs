@@ -119,7 +119,7 @@ namespace bossadd.Patches
     /// </summary>
     public static class YagluthHeadPatternHandler
     {
-        private const int HeadCount = 4;
+        internal const int HeadCount = 4;
         private static bool s_initialized;
         private static readonly FieldInfo s_projectileVelField = AccessTools.Field(typeof(Attack), "m_projectileVel");
         private static readonly MethodInfo s_memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
