@@ -18,7 +18,7 @@ namespace bossadd
 {
     // ─────────────────────────────────────────────────────────────────
     // MonsterDB
-    // ZNetScene.Awake의 Postfix에서 미니보스맛 꿀꺽뼈다귀를 커스텀 프리팹으로 등록
+    // ZNetScene.Awake의 Postfix에서 미니 본매스를 커스텀 프리팹으로 등록
     // ─────────────────────────────────────────────────────────────────
     [HarmonyPatch(typeof(ZNetScene), "Awake")]
     internal static class MonsterDB
@@ -30,7 +30,7 @@ namespace bossadd
         // 5종 변종 프리팹 캐시 (인덱스 → GameObject)
         private static readonly GameObject[] s_variants = new GameObject[MiniBonemassVariants.Count];
 
-        // 꿀꺽뼈 공격 아이템 접근성 점검용 일회성 로그 플래그
+        // 본매스 공격 아이템 접근성 점검용 일회성 로그 플래그
         private static bool s_itemsLogged = false;
 
         // 무기/Attack 범위 리플렉션 접근
@@ -230,7 +230,7 @@ namespace bossadd
         }
 
         // ─── 미니 전용 공격 아이템 복제 ──────────────────────────────
-        // 꿀꺽뼈의 기본 아이템 중 근접 공격(Horizontal/Vertical)만 유지하고
+        // 본매스의 기본 아이템 중 근접 공격(Horizontal/Vertical)만 유지하고
         // 복제된 무기(SharedData 포함)를 만들어 사거리는 rangeMult, 공속은 intervalMult로 조정한다.
         // 원본 무기의 SharedData를 건드리지 않도록 전용 복제본이 필요하다.
         private static readonly Dictionary<GameObject, GameObject> s_weaponCloneCache
@@ -325,7 +325,7 @@ namespace bossadd
         }
 
         // 이름 중복 방어 후 ObjectDB.m_items에 추가하고 m_itemByHash에 등록.
-        // 이 리플렉션/내부 레지스트리는 Valheim 버전에 따라 모양이 바뀔 수 있어 예외는 삼키고 로그로 남긴다(미니보스맛 원본 꿀꺽뼈 기능 계속 동작).
+        // 이 리플렉션/내부 레지스트리는 Valheim 버전에 따라 모양이 바뀔 수 있어 예외는 삼키고 로그로 남긴다(미니 본매스 기능은 계속 동작).
         private static readonly List<GameObject> s_pendingObjectDBItems = new List<GameObject>();
         private static readonly MethodInfo s_updateRegistersMethod
             = AccessTools.Method(typeof(ObjectDB), "UpdateRegisters");
@@ -402,7 +402,7 @@ namespace bossadd
             }
         }
 
-        // ─── 원본 꿀꺽뼈 공격 아이템 접근성 진단 ──────────────────────
+        // ─── 원본 본매스 공격 아이템 접근성 진단 ──────────────────────
         // Bonemass 프리팹에 Humanoid가 없으면 m_defaultItems/m_randomWeapon 구조가 달라
         // 현재 복제 방식이 실패한다는 뜻 — 다른 접근 방식 필요.
         private static void LogBonemassAttackItems(GameObject original)
@@ -417,7 +417,7 @@ namespace bossadd
             }
         }
 
-        // ─── 미니보스맛 근접 전용 공격 설정 ───────────────────────────
+        // ─── 미니 본매스 근접 전용 공격 설정 ───────────────────────────
         // 근접 무기만 남기고 각각 사거리/공속을 조정한 전용 복제본으로 교체한다.
         private static void RemoveNonMeleeAttackItems(GameObject mini)
         {

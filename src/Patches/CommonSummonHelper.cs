@@ -418,13 +418,13 @@ namespace bossadd.Patches
         {
             // The level component is found by type name, and its Level property is set through
             // reflection; if either is missing, the normal SetLevel is used.
-            var cllcType = obj.GetComponent("CreatureLevel");
-            if (cllcType != null)
+            var creatureLevel = obj.GetComponent("CreatureLevel");
+            if (creatureLevel != null)
             {
-                var prop = cllcType.GetType().GetProperty("Level");
+                var prop = creatureLevel.GetType().GetProperty("Level");
                 if (prop != null)
                 {
-                    prop.SetValue(cllcType, level);
+                    prop.SetValue(creatureLevel, level);
                     return;
                 }
             }
@@ -497,16 +497,16 @@ namespace bossadd.Patches
 
             float maxHp = __instance.GetMaxHealth();
             if (maxHp <= 0f) return;
-            float ratio = __instance.GetHealth() / maxHp * 100f;
+            float hpPercent = __instance.GetHealth() / maxHp * 100f;
 
             // The threshold is compared in percent, e.g. 25 fires the special summon once health
             // is 25% or lower.
-            if (ratio > cfg.SpecialSummonHealthThreshold.Value) return;
+            if (hpPercent > cfg.SpecialSummonHealthThreshold.Value) return;
 
             // The ZDO flag is set before spawning, so the special summon happens at most once even
             // across a change of owner.
             BossSummonZdoState.MarkSpecialTriggered(__instance);
-            Plugin.Log.LogInfo($"[BossSummon:{cfg.DisplayName}] 스페셜 소환 발동! 체력 {ratio:F1}%");
+            Plugin.Log.LogInfo($"[BossSummon:{cfg.DisplayName}] 스페셜 소환 발동! 체력 {hpPercent:F1}%");
             BossSummonHelper.SpecialSummon(__instance, cfg);
         }
     }

@@ -119,10 +119,10 @@ namespace bossadd.Patches
         {
             if (!dragon.IsOwner()) return;
 
-            int loggedDragonId = dragon.gameObject.GetInstanceID();
+            int dragonId = dragon.gameObject.GetInstanceID();
             // A breath started while one is active is ignored, and the running session keeps its
             // origin and direction.
-            if (s_activeSessions.ContainsKey(loggedDragonId)) return;
+            if (s_activeSessions.ContainsKey(dragonId)) return;
 
             // 원점 = 드래곤 위치에서 ModerConfig.GroundBreathHeight만큼 위.
             // 전방 = 브레스 발동 시점 캐릭터 방향(transform.forward)의 수평 성분.
@@ -133,7 +133,7 @@ namespace bossadd.Patches
             if (forward.sqrMagnitude < 0.001f) forward = dragon.transform.forward; // 폴백: 드물게 수직에 가까울 때
             else forward.Normalize();
 
-            s_activeSessions[loggedDragonId] = new Session
+            s_activeSessions[dragonId] = new Session
             {
                 Dragon = dragon,
                 NextTick = Time.time,
@@ -176,7 +176,7 @@ namespace bossadd.Patches
 
         private static void DoTickHit(Character dragon, Session session)
         {
-            bool pierceOnly = session.FirstTick;
+            bool isFirstTick = session.FirstTick;
             Vector3 origin = session.StartOrigin;
             Vector3 forward = session.StartForward;
             float range = ModerConfig.GroundBreathRange.Value;
@@ -195,11 +195,11 @@ namespace bossadd.Patches
                 // and is skipped.
                 if (toPlayerFlat.sqrMagnitude < 0.001f) continue;
 
-                // dot holds an angle in degrees between the fixed forward and the flat direction.
+                // The angle in degrees between the fixed forward and the flat direction.
                 // GroundBreathAngle 60 gives halfAngle 30, so a player 20° off the centerline is
                 // hit and one 40° off is not.
-                float dot = Vector3.Angle(forward, toPlayerFlat.normalized);
-                if (dot > halfAngle) continue;
+                float angle = Vector3.Angle(forward, toPlayerFlat.normalized);
+                if (angle > halfAngle) continue;
 
                 var hit = new HitData();
                 hit.m_damage.m_frost = ModerConfig.GroundBreathDamageFrost.Value;
@@ -214,7 +214,7 @@ namespace bossadd.Patches
 
                 // 넉백은 첫 틱에만 적용.
                 hit.m_staggerMultiplier = ModerConfig.GroundBreathStaggerMult.Value;
-                hit.m_pushForce = pierceOnly ? ModerConfig.GroundBreathPushForce.Value : 0f;
+                hit.m_pushForce = isFirstTick ? ModerConfig.GroundBreathPushForce.Value : 0f;
 
                 hit.SetAttacker(dragon);
 

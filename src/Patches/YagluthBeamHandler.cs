@@ -29,7 +29,7 @@ namespace bossadd.Patches
 
         private sealed class Session
         {
-            public Character Dragon;
+            public Character Boss;
             /// <summary>
             /// Fixed at start, at the configured height above the boss; tracking and re-targeting
             /// measure from here even if the boss moves.
@@ -58,12 +58,12 @@ namespace bossadd.Patches
             foreach (var kvp in s_sessions)
             {
                 Session s = kvp.Value;
-                Character dragon = s.Dragon;
+                Character boss = s.Boss;
 
                 string endReason = null;
-                if (dragon == null)
+                if (boss == null)
                     endReason = "dragon=null";
-                else if (dragon.IsDead())
+                else if (boss.IsDead())
                     endReason = "IsDead";
                 else if (now - s.StartTime >= s.SafetyTimeout)
                     endReason = "안전타임아웃(버스트완료 신호 미도달)";
@@ -87,10 +87,10 @@ namespace bossadd.Patches
         /// Ends the session at once and removes it; does nothing for a null boss or one without a
         /// session, so a repeated call has no effect.
         /// </summary>
-        public static void TryEndSessionNow(Character dragon, string reason)
+        public static void TryEndSessionNow(Character boss, string reason)
         {
-            if (dragon == null) return;
-            int id = dragon.gameObject.GetInstanceID();
+            if (boss == null) return;
+            int id = boss.gameObject.GetInstanceID();
             if (!s_sessions.TryGetValue(id, out Session s)) return;
             FinishSession(s, reason);
             s_sessions.Remove(id);
@@ -98,42 +98,42 @@ namespace bossadd.Patches
 
         private static void FinishSession(Session session, string reason)
         {
-            if (session.Dragon != null)
-                session.Dragon.transform.rotation = session.OriginalRotation;
+            if (session.Boss != null)
+                session.Boss.transform.rotation = session.OriginalRotation;
             Plugin.Log.LogInfo($"[GoblinKing:빔] 세션 종료 — 사유={reason}");
         }
 
-        public static void StartSession(Character dragon, float vanillaTotalFireTime)
+        public static void StartSession(Character boss, float vanillaTotalFireTime)
         {
             // Only the owner steers, so clients that don't own the boss never start a session.
-            if (!dragon.IsOwner()) return;
+            if (!boss.IsOwner()) return;
 
-            int id = dragon.gameObject.GetInstanceID();
+            int id = boss.gameObject.GetInstanceID();
             if (s_sessions.ContainsKey(id)) return;
 
-            Player initialTarget = FindClosestPlayer(dragon.transform.position);
+            Player initialTarget = FindClosestPlayer(boss.transform.position);
             // With no living player no session starts, and the attack keeps the boss's normal
             // facing.
             if (initialTarget == null) return;
 
-            Vector3 origin = dragon.transform.position + Vector3.up * YagluthConfig.BeamHeight.Value;
+            Vector3 origin = boss.transform.position + Vector3.up * YagluthConfig.BeamHeight.Value;
             Vector3 aimDir = initialTarget.transform.position - origin;
             // Height is dropped so the aim is horizontal. If the player stands almost directly
             // above or below the origin, the boss's forward is used instead of normalizing a
             // near-zero vector.
             aimDir.y = 0f;
-            if (aimDir.sqrMagnitude < 0.001f) aimDir = dragon.transform.forward;
+            if (aimDir.sqrMagnitude < 0.001f) aimDir = boss.transform.forward;
             aimDir.Normalize();
 
             // SafetyTimeout example: a fire time of 2 s gives max(0.5, 2) + 1.5 = 3.5 s; a fire
             // time of 0.2 s is raised to 0.5, giving 2 s.
             s_sessions[id] = new Session
             {
-                Dragon = dragon,
+                Boss = boss,
                 Origin = origin,
                 CurrentAimDir = aimDir,
                 Target = initialTarget,
-                OriginalRotation = dragon.transform.rotation,
+                OriginalRotation = boss.transform.rotation,
                 StartTime = Time.time,
                 SafetyTimeout = Mathf.Max(0.5f, vanillaTotalFireTime) + SafetyTimeoutBuffer,
             };
@@ -177,7 +177,7 @@ namespace bossadd.Patches
 
             Vector3 displayed = Quaternion.AngleAxis(wobbleAngle, Vector3.up) * session.CurrentAimDir;
             // Yaw-only rotation: displayed is horizontal and up stays world up.
-            session.Dragon.transform.rotation = Quaternion.LookRotation(displayed, Vector3.up);
+            session.Boss.transform.rotation = Quaternion.LookRotation(displayed, Vector3.up);
         }
 
         /// <summary>

@@ -601,7 +601,7 @@ namespace bossadd.Patches
         }
 
         /// <summary>
-        /// Acts only in the Combat phase, once per timer. K_Fired is set and sent before the heal,
+        /// Acts only in the Active phase, once per timer. K_Fired is set and sent before the heal,
         /// so repeated ticks do nothing. The heal is max health times percent/100, for example 5000
         /// at 10% gives 500, and a value of 0 or less skips the heal. Setting the wrong-answer
         /// history makes a later correct kill skip the stun in Apply.
@@ -643,7 +643,7 @@ namespace bossadd.Patches
         }
 
         /// <summary>
-        /// The text is an empty string, which clears it, outside Combat, after the timer fired or
+        /// The text is an empty string, which clears it, outside Active, after the timer fired or
         /// with no timer. Rounding up means 61.2s left shows 62, which is "01:02". The text is
         /// assigned only when it changes.
         /// </summary>
