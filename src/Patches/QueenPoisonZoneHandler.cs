@@ -81,20 +81,17 @@ namespace bossadd.Patches
 
                 // Each client hits only its own player, so a player in a zone takes one tick
                 // whatever the number of clients running this.
-                foreach (Player player in Player.GetAllPlayers())
-                {
-                    if (player == null || player.IsDead() || player != Player.m_localPlayer) continue;
-                    if (Vector3.Distance(zone.position, player.transform.position) > radius) continue;
+                Player player = Player.m_localPlayer;
+                if (player == null || player.IsDead()) continue;
+                if (Vector3.Distance(zone.position, player.transform.position) > radius) continue;
 
-                    HitData hit = new HitData();
-                    hit.m_damage.m_poison = dmgPerTick;
-                    hit.m_point           = player.transform.position;
-                    hit.m_dir             = Vector3.up;
-                    // queen may be null when no living queen is found; zones keep ticking
-                    // either way.
-                    hit.SetAttacker(queen);
-                    player.Damage(hit);
-                }
+                HitData hit = new HitData();
+                hit.m_damage.m_poison = dmgPerTick;
+                hit.m_point           = player.transform.position;
+                hit.m_dir             = Vector3.up;
+                // queen may be null when no living queen is found; zones keep ticking either way.
+                hit.SetAttacker(queen);
+                player.Damage(hit);
             }
 
             // 이동 감지 → 새 장판 생성
